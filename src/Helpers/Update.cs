@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using WlanDialer.Views;
 using Microsoft.Phone.Info;
-using WlanDialer.Services;
 using System.Net.NetworkInformation;
 
 namespace WlanDialer.Helpers
