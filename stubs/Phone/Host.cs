@@ -333,11 +333,12 @@ namespace PhoneStandIn
         {
             var roots = new List<UIElement>();
             if (Page != null) roots.Add(Page);
-            lock (PhoneRuntime.OpenPopups) roots.AddRange(PhoneRuntime.OpenPopups.Where(p => !roots.Any(r => Contains(r, p))));
+            lock (PhoneRuntime.OpenPopups) roots.AddRange(PhoneRuntime.OpenPopups.Where(Free));
             return roots.SelectMany(r => Walk(r));
         }
 
-        private static bool Contains(UIElement root, UIElement e) { for (; e != null; e = e.parent) if (e == root) return true; return false; }
+        /// <summary>A popup outside any page's tree; one inside a page shows with that page only.</summary>
+        private static bool Free(UIElement e) { for (; e.parent != null; e = e.parent) { } return !(e is PhoneApplicationPage); }
 
         private static IEnumerable<UIElement> Walk(UIElement e)
         {
@@ -516,7 +517,7 @@ namespace PhoneStandIn
                 if (Page != null) foreach (var e in Walk(Page)) Describe(sb, e, "  ");
                 Popup[] popups;
                 lock (PhoneRuntime.OpenPopups) popups = PhoneRuntime.OpenPopups.ToArray();
-                foreach (var p in popups.Where(x => Page == null || !Contains(Page, x)))
+                foreach (var p in popups.Where(Free))
                 {
                     sb.AppendLine("Popup " + (p.Name ?? "") + " (open)");
                     foreach (var e in Walk(p).Skip(1)) Describe(sb, e, "  ");
