@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using PhoneStandIn;
@@ -188,15 +189,19 @@ namespace WlanDialer.Tests
         public void ProbeAndLoginRepliesAreParsed()
         {
             string probe = null, reply = null;
+            bool slow = false;
             using (var t = new TestPhone())
-            using (var proxy = new ScriptProxy(r => r.StartsWith("GET http://www.example.com/") ? probe
-                : r.StartsWith("POST http://portal.example/") ? reply : "ok"))
+            using (var proxy = new ScriptProxy(r =>
+            {
+                if (slow) Thread.Sleep(11000);
+                return r.StartsWith("GET http://www.example.com/") ? probe : r.StartsWith("POST http://portal.example/") ? reply : "ok";
+            }))
             {
                 Func<string, int> outcome = pwd =>
                 {
                     var codes = new List<int>();
                     new ChinaNetWifi(c => { lock (codes) codes.Add(c); }).Login(Bj, pwd);
-                    Assert.True(t.Phone.WaitFor(() => { lock (codes) return codes.Count == 2; }));
+                    Assert.True(t.Phone.WaitFor(() => { lock (codes) return codes.Count == 2; }, 15000));
                     Assert.Equal(ChinaNetWifi.CONNECTING, codes[0]);
                     return codes[1];
                 };
@@ -210,6 +215,11 @@ namespace WlanDialer.Tests
                 var off = new List<int>();
                 new ChinaNetWifi(off.Add).Login(Bj, "p");
                 PhoneDevice.SetWifi(true, "ChinaNet");
+
+                // A probe that is not answered within 10 seconds is a timeout.
+                slow = true;
+                Assert.Equal(ChinaNetWifi.RESULT_CODE_21000, outcome("p"));
+                slow = false;
 
                 probe = string.Format(redirect, "");
                 Assert.Equal(ChinaNetWifi.NETWORK_OPEN_FAIL, outcome("p"));
