@@ -13,8 +13,7 @@ namespace WlanDialer.Tests
         private static void OpenAccount(TestPhone t)
         {
             if (!(t.Phone.Page is Views.MainUIPage)) t.Main();
-            t.Phone.Press("帐号");
-            Assert.True(t.Phone.WaitFor(() => t.Phone.Page is Views.AccountPage));
+            t.Open<Views.AccountPage>("帐号");
         }
 
         private static void Navigate(TestPhone t, string uri) { t.Phone.Run(() => t.Phone.Frame.Navigate(new Uri(uri, UriKind.Relative))); }

@@ -21,15 +21,6 @@ namespace WlanDialer.Tests
     {
         const string Bj = "18911000001@cw.bj.wlan.example";
 
-        static void Connect(TestPhone t, string account, string pwd)
-        {
-            t.Main();
-            t.SaveAccount(account, pwd);
-            t.Phone.Tap("btn_conn");
-            Assert.True(t.WaitText("txtState", "登录成功"));
-            Assert.True(t.Phone.WaitFor(() => t.App.mAlltime != 0));
-        }
-
         static bool ConnEnabled(TestPhone t)
         {
             return t.Phone.Run(() => t.Phone.Find<Button>("btn_conn").IsEnabled);
@@ -40,7 +31,8 @@ namespace WlanDialer.Tests
         {
             using (var t = new TestPhone())
             {
-                Connect(t, "18911000001", "518204");
+                t.Main();
+                t.LogIn("18911000001", "518204");
                 Assert.Equal("断开", t.Text("btn_conn"));
                 Assert.Equal(Bj, t.Servers.Gateway.SessionUser);
                 Assert.True(t.Phone.WaitFor(() => Regex.IsMatch(t.Text("txtConntime"), "^00:00:0[1-9]$")));
@@ -94,7 +86,8 @@ namespace WlanDialer.Tests
         {
             using (var t = new TestPhone())
             {
-                Connect(t, "18911000001", "518204");
+                t.Main();
+                t.LogIn("18911000001", "518204");
                 t.Phone.Tap("btn_conn");
                 Assert.True(t.Phone.WaitFor(() => !t.Servers.Gateway.LoggedIn));
                 Assert.True(t.WaitText("txtState", "欢迎使用天翼宽带WiFi！"));
@@ -108,7 +101,8 @@ namespace WlanDialer.Tests
         {
             using (var t = new TestPhone())
             {
-                Connect(t, "18911000001", "518204");
+                t.Main();
+                t.LogIn("18911000001", "518204");
                 t.Servers.Gateway.EndSession();
                 Assert.True(t.WaitSaw("网络已经断开，请检查网络重新连接！", 40000));
                 Assert.True(t.WaitText("btn_conn", "连接"));
@@ -121,7 +115,8 @@ namespace WlanDialer.Tests
         {
             using (var t = new TestPhone())
             {
-                Connect(t, "18911000001", "518204");
+                t.Main();
+                t.LogIn("18911000001", "518204");
                 var sw = Stopwatch.StartNew();
                 PhoneDevice.SetWifi(false, null);
                 Assert.True(t.WaitText("btn_conn", "连接"));
@@ -138,7 +133,8 @@ namespace WlanDialer.Tests
             {
                 // 22 s left: the ring moves one of its 20 steps a second.
                 t.Servers.Gateway.SetRemaining("BJ0000000001@bj.wlan.example", 22);
-                Connect(t, "BJ0000000001", "654321");
+                t.Main();
+                t.LogIn("BJ0000000001", "654321");
                 Assert.InRange(t.App.mAlltime, 20, 22);
                 Assert.True(t.WaitSaw("您的时长卡已用完，请重新购买。", 30000));
                 Assert.True(t.WaitText("btn_conn", "连接"));

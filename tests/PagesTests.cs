@@ -12,19 +12,11 @@ namespace WlanDialer.Tests
         const string Recommend = "Hi,我正在使用天翼宽带WiFi（ChinaNet)客户端，手机畅游天翼宽带WiFi（ChinaNet)，很方便哦,赶紧试试吧!(Windows Phone 7版客户端请去微软Marketplace中下载）。";
         const string PayPage = "Browser: http://pay.example/bestbaypage/pay_index.jsp";
 
-        static void Open<T>(TestPhone t, string menuItem)
-        {
-            t.Phone.Press(menuItem);
-            Assert.True(t.Phone.WaitFor(() => t.Phone.Page is T));
-        }
-
         /// <summary>Logs in with the Beijing mobile seed account and waits for the remaining time.</summary>
         static void LogIn(TestPhone t)
         {
-            t.SaveAccount("18911000001", "518204");
-            t.Phone.Tap("btn_conn");
-            Assert.True(t.WaitText("txtState", "登录成功"));
-            Assert.True(t.Phone.WaitFor(() => t.App.mAlltime > 0));
+            t.LogIn("18911000001", "518204");
+            Assert.True(t.App.mAlltime > 0);
             Assert.True(t.Servers.Gateway.LoggedIn);
         }
 
@@ -44,7 +36,7 @@ namespace WlanDialer.Tests
             using (var t = new TestPhone())
             {
                 t.Main();
-                Open<Views.HelpPage>(t, "帮助");
+                t.Open<Views.HelpPage>("帮助");
                 Assert.Contains("在线购买时长卡", t.Phone.Run(() => t.Phone.Find<WebBrowser>("webBrowserHelp").Html));
                 t.Phone.Follow("webBrowserHelp", 0);
                 Assert.Equal(PayPage, Last(t));
@@ -57,7 +49,7 @@ namespace WlanDialer.Tests
             using (var t = new TestPhone())
             {
                 t.Main();
-                Open<Views.SharePage>(t, "分享");
+                t.Open<Views.SharePage>("分享");
                 Assert.Equal(new[] { "短信分享", "邮件分享", "MSN分享" }, new[] { "btnSMS", "btnSendEmail", "btnSendMsn" }.Select(t.Text));
                 t.Phone.Tap("btnSMS");
                 Assert.Equal("SMS: " + Recommend, Last(t));
@@ -74,7 +66,7 @@ namespace WlanDialer.Tests
             using (var t = new TestPhone())
             {
                 t.Main();
-                Open<Views.SharePage>(t, "分享");
+                t.Open<Views.SharePage>("分享");
                 t.Phone.Tap("btnSendEmail");
                 Assert.Equal("当前未连接网络!", Last(t));
                 PhoneDevice.SetWifi(false, null);
@@ -93,7 +85,7 @@ namespace WlanDialer.Tests
             using (var t = new TestPhone())
             {
                 t.Main();
-                Open<Views.AboutPage>(t, "关于");
+                t.Open<Views.AboutPage>("关于");
                 Assert.Equal("Version: 1.5", t.Text("txtVersion"));
             }
         }

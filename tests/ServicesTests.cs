@@ -27,12 +27,6 @@ namespace WlanDialer.Tests
             return t.Phone.Run(() => IsolatedStorageSettings.ApplicationSettings.Contains("experience_key"));
         }
 
-        static void Menu(TestPhone t, string item, System.Type page)
-        {
-            t.Phone.Press(item);
-            Assert.True(t.Phone.WaitFor(() => page.IsInstanceOfType(t.Phone.Page)));
-        }
-
         [Fact]
         public void UpdateCheckAtStartAnnouncesNewerVersion()
         {
@@ -73,9 +67,8 @@ namespace WlanDialer.Tests
             using (var t = new TestPhone())
             {
                 t.Main();
-                t.SaveAccount("18931000002", "730615");
-                t.Phone.Tap("btn_conn");
-                Assert.True(t.Phone.WaitFor(() => t.App.mAlltime == -3600));
+                t.LogIn("18931000002", "730615");
+                Assert.Equal(-3600, t.App.mAlltime);
                 t.Phone.Press("检查更新");
                 Assert.True(t.WaitSaw("目前已是最新版本！"));
                 Assert.False(t.Saw("请先连接网络再重试"));
@@ -89,7 +82,7 @@ namespace WlanDialer.Tests
             using (var t = new TestPhone())
             {
                 t.Main();
-                Menu(t, "意见反馈", typeof(Views.CommentPage));
+                t.Open<Views.CommentPage>("意见反馈");
                 t.Phone.Tap("btnOK");
                 Assert.True(t.Saw("您未填写反馈信息"));
                 t.Phone.Type("txtDetail", "地图打不开");
@@ -106,7 +99,7 @@ namespace WlanDialer.Tests
             using (var t = new TestPhone())
             {
                 t.Main();
-                Menu(t, "意见反馈", typeof(Views.CommentPage));
+                t.Open<Views.CommentPage>("意见反馈");
                 var proxy = WebRequest.DefaultWebProxy;
                 WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
                 t.Phone.Type("txtDetail", "连接很慢");
@@ -114,7 +107,7 @@ namespace WlanDialer.Tests
                 Assert.True(t.WaitSaw("您的反馈信息已保存，但暂时无法提交"));
                 WebRequest.DefaultWebProxy = proxy;
                 t.Phone.Tap("btnCancal");
-                Menu(t, "意见反馈", typeof(Views.CommentPage));
+                t.Open<Views.CommentPage>("意见反馈");
                 Assert.Equal("连接很慢", t.Text("txtDetail"));
                 Assert.Empty(t.Servers.Feedback.Comments);
             }
@@ -127,7 +120,7 @@ namespace WlanDialer.Tests
             {
                 t.Main(); // offer dismissed: asked again on return
                 Assert.True(t.WaitSaw(Offer));
-                Menu(t, "帮助", typeof(Views.HelpPage));
+                t.Open<Views.HelpPage>("帮助");
                 t.Screen.GuideAnswers.Enqueue(1);
                 t.Phone.Back();
                 Assert.True(t.Phone.WaitFor(() => Count(t, Offer) == 2));
@@ -244,7 +237,7 @@ namespace WlanDialer.Tests
         static void OpenFreePage(TestPhone t)
         {
             t.Main();
-            Menu(t, "免费", typeof(Views.FreePage));
+            t.Open<Views.FreePage>("免费");
             Assert.True(t.Phone.WaitFor(() => Captcha(t) != null && t.Servers.FreeTrial.Captcha != null));
         }
 

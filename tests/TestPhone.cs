@@ -51,11 +51,17 @@ namespace WlanDialer.Tests
             Assert.True(Phone.WaitFor(() => Phone.Page is Views.MainUIPage));
         }
 
+        /// <summary>Presses an app-bar button or menu item and waits for the page it opens.</summary>
+        public void Open<T>(string appBarText)
+        {
+            Phone.Press(appBarText);
+            Assert.True(Phone.WaitFor(() => Phone.Page is T));
+        }
+
         /// <summary>Saves an account with "记住密码" on the account page and returns to MainUIPage.</summary>
         public void SaveAccount(string account, string pwd)
         {
-            Phone.Press("帐号");
-            Assert.True(Phone.WaitFor(() => Phone.Page is Views.AccountPage));
+            Open<Views.AccountPage>("帐号");
             Phone.Type("txtAccount", account);
             Phone.Type("txtPwd", pwd);
             if (Phone.Run(() => Phone.Find<CheckBox>("chkRemeberPwd").IsChecked != true))
@@ -64,6 +70,15 @@ namespace WlanDialer.Tests
             }
             Phone.Tap("btnOk");
             Assert.True(Phone.WaitFor(() => Phone.Page is Views.MainUIPage));
+        }
+
+        /// <summary>From MainUIPage: saves the account, connects, and waits for the login and its remaining time.</summary>
+        public void LogIn(string account, string pwd)
+        {
+            SaveAccount(account, pwd);
+            Phone.Tap("btn_conn");
+            Assert.True(WaitText("txtState", "登录成功"));
+            Assert.True(Phone.WaitFor(() => App.mAlltime != 0));
         }
 
         public string Text(string name)
