@@ -40,10 +40,6 @@ namespace WlanDialer
             RootVisual = RootFrame;
         }
 
-        private void Application_Launching(object sender, LaunchingEventArgs e)
-        {
-        }
-
         // 程序重新激活时，恢复离开前仍在进行的会话时长和登录时刻
         private void Application_Activated(object sender, ActivatedEventArgs e)
         {
@@ -61,10 +57,6 @@ namespace WlanDialer
         private void Application_Deactivated(object sender, DeactivatedEventArgs e)
         {
             PhoneApplicationService.Current.State["starttime"] = StartLoginTime;
-        }
-
-        private void Application_Closing(object sender, ClosingEventArgs e)
-        {
         }
     }
 }
