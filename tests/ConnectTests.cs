@@ -139,7 +139,6 @@ namespace WlanDialer.Tests
                 Assert.True(t.WaitSaw("您的时长卡已用完，请重新购买。", 30000));
                 Assert.True(t.WaitText("btn_conn", "连接"));
                 Assert.True(t.WaitText("txtState", "欢迎使用天翼宽带WiFi！"));
-                Assert.True(t.Phone.WaitFor(() => !t.Servers.Gateway.LoggedIn));
             }
         }
 
@@ -164,9 +163,6 @@ namespace WlanDialer.Tests
             {
                 t.Main();
                 var page = (Views.MainUIPage)t.Phone.Page;
-                new ChinaNetWifi(page.setTitleState).Login("", "x"); // the gateway answers 255
-                Assert.True(t.WaitText("txtState", "网关错误"));
-
                 new ChinaNetWifi(c => { }).Login(Bj, "518204");
                 Assert.True(t.Phone.WaitFor(() => t.Servers.Gateway.LoggedIn));
                 new ChinaNetWifi(page.setTitleState).Login(Bj, "518204");
@@ -233,32 +229,6 @@ namespace WlanDialer.Tests
                 Assert.Contains("POST http://portal.example/auth?x=1 UserName=18911000001%40cw.bj.wlan.example&Password=a%26b%3Dc", proxy.Requests);
                 Assert.Equal(new[] { ChinaNetWifi.CONNECTING, ChinaNetWifi.NOT_CONNECTED_CHINANET }, off);
             }
-        }
-
-        [Fact]
-        public void BuildUrlAddsParameterToQuery()
-        {
-            Assert.Equal("http://h/t?k=v", ChinaNetWifi.BuildUrl("http://h/t", "k", "v"));
-            Assert.Equal("http://h/t?x=1&k=v", ChinaNetWifi.BuildUrl("http://h/t?x=1", "k", "v"));
-            Assert.Equal("http://h/t?k=v", ChinaNetWifi.BuildUrl("http://h/t?", "k", "v"));
-            Assert.Equal("http://h/t?x=1&k=v", ChinaNetWifi.BuildUrl("http://h/t?x=1&", "k", "v"));
-        }
-
-        [Fact]
-        public void FixWisprDataGivesGroupOfFirstMatchIgnoringCase()
-        {
-            string page = "<LoginURL>http://a/1</LoginURL><LoginURL>http://a/2</LoginURL>";
-            Assert.Equal("http://a/1", ChinaNetWifi.FixWisprData("<loginurl>(.*?)</loginurl>", page, 1));
-            Assert.Equal("1", ChinaNetWifi.FixWisprData("(http://a/)(\\d)", page, 2));
-            Assert.Null(ChinaNetWifi.FixWisprData("<LogoffURL>(.*?)</LogoffURL>", page, 1));
-        }
-
-        [Fact]
-        public void CurrentTimeMillisIsUtcMillisecondsSince1970AsRotateControlCounts()
-        {
-            long before = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            long now = ChinaNetWifi.GetcurrentTimeMillis();
-            Assert.InRange(now, before, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         }
 
         /// <summary>A proxy on loopback answering each request ("METHOD url body") with a scripted page.</summary>

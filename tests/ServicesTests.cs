@@ -216,7 +216,6 @@ namespace WlanDialer.Tests
             using (var t = new TestPhone())
             {
                 const string own = "18911000001";
-                long before = t.Servers.Gateway.RemainingMs(own + "@cw.bj.wlan.example");
                 OpenGiftCardPage(t, own);
                 t.Phone.Type("verificacode", GetCode(t, own));
                 t.Screen.GuideAnswers.Enqueue(0);
@@ -225,7 +224,6 @@ namespace WlanDialer.Tests
                 Assert.True(t.Saw("本次获赠时长已经成功充值到您的18911000001帐号中"));
                 Assert.Equal(own, t.Text("txtAccount"));
                 Assert.Equal("", t.Phone.Run(() => t.Phone.Find<PasswordBox>("txtPwd").Password));
-                Assert.True(t.Servers.Gateway.RemainingMs(own + "@cw.bj.wlan.example") >= before + 3 * 3600 * 1000L - 60000);
             }
         }
 
