@@ -85,17 +85,6 @@ namespace WlanServers
             lock (this) { Tick(); var a = Find(user); if (a.RemainingMs >= 0) a.RemainingMs += seconds * 1000; }
         }
 
-        public void SetState(string user, string state)
-        {
-            lock (this) Find(user).State = state;
-        }
-
-        /// <summary>Remaining milliseconds (-1 untimed); throws for an unknown account.</summary>
-        public long RemainingMs(string user)
-        {
-            lock (this) return Find(user).RemainingMs;
-        }
-
         /// <summary>User name of the running session, or null.</summary>
         public string SessionUser
         {
@@ -189,7 +178,7 @@ namespace WlanServers
             if (f.Get("step") != "2")
                 return HttpResponse.Html("<html><head><meta http-equiv=\"refresh\" content=\"0;url=https://wlan.ct10000.com/wclient/PasswordReq?step=2&MobileNumber="
                     + Uri.EscapeDataString(number) + "\"></head><body>请稍候...</body></html>");
-            Account a = gateway.FindByNumber(number);
+            Account a = Gateway.MobileDomain(number) == null ? null : gateway.FindByNumber(number);
             int code = a == null ? 1 : Math.Max(0, Array.IndexOf(States, a.State));
             if (code == 0) op.Sms(number, "您的天翼宽带WiFi登录密码为" + a.Password + "，请妥善保管。", a.Password);
             return HttpResponse.Html("<html><body><code>" + code + "</code></body></html>");

@@ -1,5 +1,5 @@
 // Stand-in for the servers the app talks to: HTTP request/response types, form and JSON helpers,
-// and the operator's console (SMS outbox, captchas).
+// and the operator's console (SMS outbox, captchas, feedback).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -138,13 +138,11 @@ namespace WlanServers
         }
     }
 
-    /// <summary>What an operator would see: every SMS a phone would receive and each captcha code.</summary>
+    /// <summary>What an operator would see: every SMS a phone would receive, each captcha code and each feedback comment.</summary>
     public class Operator
     {
         public bool Echo = true;
         public readonly List<string> Outbox = new List<string>();
-        public readonly List<string> Events = new List<string>();
-        readonly Dictionary<string, string> lastSms = new Dictionary<string, string>();
         readonly Dictionary<string, string> lastCode = new Dictionary<string, string>();
 
         public void Log(string line)
@@ -154,7 +152,6 @@ namespace WlanServers
 
         public void Note(string line)
         {
-            lock (this) Events.Add(line);
             Log(line);
         }
 
@@ -165,13 +162,11 @@ namespace WlanServers
             lock (this)
             {
                 Outbox.Add(line);
-                lastSms[phone] = text;
                 if (code != null) lastCode[phone] = code;
             }
             Note(line);
         }
 
-        public string LastSms(string phone) { lock (this) return Http.Get(lastSms, phone); }
         public string LastCode(string phone) { lock (this) return Http.Get(lastCode, phone); }
     }
 }

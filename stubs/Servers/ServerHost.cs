@@ -41,7 +41,7 @@ namespace WlanServers
             h.Gateway = new Gateway(h.Operator, dir);
             h.Passwords = new PasswordService(h.Gateway, h.Operator);
             h.Updates = new UpdateService(dir);
-            h.Feedback = new FeedbackService();
+            h.Feedback = new FeedbackService(h.Operator);
             h.GiftCards = new GiftCardService(h.Gateway, h.Operator);
             h.Map = new HotspotMap(dir);
             h.FreeTrial = new FreeTrial(h.Gateway, h.Operator);
@@ -62,7 +62,7 @@ namespace WlanServers
             lock (clients) { foreach (var c in clients) c.Dispose(); clients.Clear(); }
         }
 
-        /// <summary>Serves one request by host and path (also usable directly by tests).</summary>
+        /// <summary>Serves one request by host and path.</summary>
         public HttpResponse Handle(HttpRequest req)
         {
             switch (req.Host.ToLowerInvariant())
@@ -180,24 +180,8 @@ namespace WlanServers
             if (line == null) return null;
             if (string.Equals(req.Header("Expect"), "100-continue", StringComparison.OrdinalIgnoreCase))
                 Write(s, "HTTP/1.1 100 Continue\r\n\r\n");
-            string te = req.Header("Transfer-Encoding");
-            if (te != null && te.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0)
-            {
-                var body = new MemoryStream();
-                int n;
-                while ((n = Convert.ToInt32((ReadLine(s) ?? "0").Split(';')[0].Trim(), 16)) > 0)
-                {
-                    body.Write(ReadBytes(s, n));
-                    ReadLine(s);
-                }
-                while (!string.IsNullOrEmpty(ReadLine(s))) { }
-                req.Body = body.ToArray();
-            }
-            else
-            {
-                int len;
-                if (int.TryParse(req.Header("Content-Length"), out len) && len > 0) req.Body = ReadBytes(s, len);
-            }
+            int len;
+            if (int.TryParse(req.Header("Content-Length"), out len) && len > 0) req.Body = ReadBytes(s, len);
             return req;
         }
 

@@ -67,15 +67,19 @@ namespace WlanServers
         }
     }
 
-    /// <summary>update.feedback.example: /Update/comment stores the posted text.</summary>
+    /// <summary>update.feedback.example: /Update/comment stores the posted text and shows it on the console.</summary>
     public class FeedbackService
     {
         public readonly List<string> Comments = new List<string>();
+        readonly Operator op;
+
+        public FeedbackService(Operator op) { this.op = op; }
 
         public HttpResponse Handle(HttpRequest req)
         {
             if (req.Path != "/Update/comment") return HttpResponse.NotFound();
             Comments.Add(req.BodyText);
+            op.Note("Feedback: " + req.BodyText);
             return HttpResponse.Text("ok");
         }
     }
@@ -149,7 +153,7 @@ namespace WlanServers
 
     public class Hotspot
     {
-        public string Sid, Name, Address, District, Landmark, Type, Coverage;
+        public string Sid, Name, Address, Province, City, District, Landmark, Type, Coverage;
         public double Longitude, Latitude;
         /// <summary>Opening hours Monday..Sunday, packed as open hour, open minute, close hour, close minute.</summary>
         public int[] Open = new int[7];
@@ -163,18 +167,18 @@ namespace WlanServers
 
         public HotspotMap(string dataDir)
         {
-            // Line: sid|longitude|latitude|district|name|address|landmark|type|coverage|weekday hours|weekend hours
+            // Line: sid|longitude|latitude|province|city|district|name|address|landmark|type|coverage|weekday hours|weekend hours
             // hours as HHMM-HHMM, e.g. 0800-2200
             foreach (string line in Http.SeedLines(dataDir, "hotspots.txt"))
             {
                 string[] f = line.Split('|');
-                if (f.Length < 11) continue;
+                if (f.Length < 13) continue;
                 var h = new Hotspot
                 {
                     Sid = f[0], Longitude = double.Parse(f[1], CultureInfo.InvariantCulture), Latitude = double.Parse(f[2], CultureInfo.InvariantCulture),
-                    District = f[3], Name = f[4], Address = f[5], Landmark = f[6], Type = f[7], Coverage = f[8]
+                    Province = f[3], City = f[4], District = f[5], Name = f[6], Address = f[7], Landmark = f[8], Type = f[9], Coverage = f[10]
                 };
-                for (int d = 0; d < 7; d++) h.Open[d] = Pack(d < 5 ? f[9] : f[10]);
+                for (int d = 0; d < 7; d++) h.Open[d] = Pack(d < 5 ? f[11] : f[12]);
                 Hotspots.Add(h);
             }
         }
@@ -203,7 +207,8 @@ namespace WlanServers
                 Hotspot h = Hotspots.FirstOrDefault(x => x.Sid == sid);
                 if (h == null) return HttpResponse.NotFound();
                 var sb = new StringBuilder("{");
-                sb.Append("\"type\":").Append(Http.Json(h.Type)).Append(",\"province\":\"北京市\",\"city\":\"北京市\",\"district\":").Append(Http.Json(h.District));
+                sb.Append("\"type\":").Append(Http.Json(h.Type)).Append(",\"province\":").Append(Http.Json(h.Province)).Append(",\"city\":").Append(Http.Json(h.City));
+                sb.Append(",\"district\":").Append(Http.Json(h.District));
                 sb.Append(",\"address\":").Append(Http.Json(h.Address)).Append(",\"landmark\":").Append(Http.Json(h.Landmark));
                 sb.Append(",\"coverage\":").Append(Http.Json(h.Coverage)).Append(",\"longitude\":").Append(Http.Num(h.Longitude));
                 sb.Append(",\"latitude\":").Append(Http.Num(h.Latitude));
