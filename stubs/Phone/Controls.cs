@@ -28,7 +28,6 @@ namespace System.Windows.Controls
         }
         protected override void RemoveItem(int index) { this[index].parent = null; base.RemoveItem(index); }
         protected override void ClearItems() { foreach (var e in this) e.parent = null; base.ClearItems(); }
-        protected override void SetItem(int index, UIElement item) { RemoveItem(index); InsertItem(index, item); }
     }
 
     public sealed class ItemCollection : Collection<object> { }
@@ -68,10 +67,8 @@ namespace System.Windows.Controls
 
     public class Canvas : Panel
     {
-        public static void SetTop(UIElement element, double length) { element.Attached["Canvas.Top"] = length; }
-        public static void SetLeft(UIElement element, double length) { element.Attached["Canvas.Left"] = length; }
-        public static double GetTop(UIElement element) { object v; return element.Attached.TryGetValue("Canvas.Top", out v) ? (double)v : 0; }
-        public static double GetLeft(UIElement element) { object v; return element.Attached.TryGetValue("Canvas.Left", out v) ? (double)v : 0; }
+        public static void SetTop(UIElement element, double length) { }
+        public static void SetLeft(UIElement element, double length) { }
     }
 
     public class Border : FrameworkElement
@@ -169,7 +166,7 @@ namespace System.Windows.Controls
                 Changed("Text");
                 // As in Silverlight, TextChanged arrives asynchronously; none while the XAML is loading.
                 if (XamlLoader.Loading == 0 && Dispatcher != null)
-                    Dispatcher.Post(() => { var h = TextChanged; if (h != null) h(this, new TextChangedEventArgs { OriginalSource = this }); });
+                    Dispatcher.Post(() => { var h = TextChanged; if (h != null) h(this, new TextChangedEventArgs()); });
             }
         }
     }
@@ -203,9 +200,8 @@ namespace System.Windows.Controls
 
     public class SelectionChangedEventArgs : RoutedEventArgs
     {
-        public SelectionChangedEventArgs(IList removedItems, IList addedItems) { RemovedItems = removedItems; AddedItems = addedItems; }
+        public SelectionChangedEventArgs(IList addedItems) { AddedItems = addedItems; }
         public IList AddedItems { get; private set; }
-        public IList RemovedItems { get; private set; }
     }
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
 }
@@ -215,14 +211,12 @@ namespace System.Windows.Controls.Primitives
     public abstract class ButtonBase : ContentControl
     {
         public event RoutedEventHandler Click;
-        internal void RaiseClick() { var h = Click; if (h != null) h(this, new RoutedEventArgs { OriginalSource = this }); }
+        internal void RaiseClick() { var h = Click; if (h != null) h(this, new RoutedEventArgs()); }
     }
 
     public class ToggleButton : ButtonBase
     {
         private bool? isChecked = false;
-        public event RoutedEventHandler Checked;
-        public event RoutedEventHandler Unchecked;
         public bool? IsChecked
         {
             get { return isChecked; }
@@ -231,9 +225,6 @@ namespace System.Windows.Controls.Primitives
                 if (value == isChecked) return;
                 isChecked = value;
                 Changed("IsChecked");
-                if (XamlLoader.Loading > 0) return;
-                var h = value == true ? Checked : value == false ? Unchecked : null;
-                if (h != null) h(this, new RoutedEventArgs { OriginalSource = this });
             }
         }
     }
@@ -242,7 +233,6 @@ namespace System.Windows.Controls.Primitives
     {
         private int selectedIndex = -1;
         public event SelectionChangedEventHandler SelectionChanged;
-        public string SelectedValuePath { get; set; }
         public int SelectedIndex
         {
             get { return selectedIndex; }
@@ -250,13 +240,12 @@ namespace System.Windows.Controls.Primitives
             {
                 if (value < -1 || value >= Items.Count) throw new ArgumentOutOfRangeException("value");
                 if (value == selectedIndex) return;
-                var removed = selectedIndex >= 0 && selectedIndex < Items.Count ? new List<object> { Items[selectedIndex] } : new List<object>();
                 selectedIndex = value;
                 var added = value >= 0 ? new List<object> { Items[value] } : new List<object>();
                 Changed("SelectedIndex");
                 if (XamlLoader.Loading > 0) return;
                 var h = SelectionChanged;
-                if (h != null) h(this, new SelectionChangedEventArgs(removed, added) { OriginalSource = this });
+                if (h != null) h(this, new SelectionChangedEventArgs(added));
             }
         }
         public object SelectedItem
@@ -264,21 +253,13 @@ namespace System.Windows.Controls.Primitives
             get { return selectedIndex >= 0 && selectedIndex < Items.Count ? Items[selectedIndex] : null; }
             set { SelectedIndex = value == null ? -1 : Items.IndexOf(value); }
         }
-        public object SelectedValue
-        {
-            get
-            {
-                var item = SelectedItem;
-                if (item == null || string.IsNullOrEmpty(SelectedValuePath)) return item;
-                return item.GetType().GetProperty(SelectedValuePath)?.GetValue(item);
-            }
-        }
+        public object SelectedValue => SelectedItem;
         internal override void OnItemsReset()
         {
             if (selectedIndex == -1) return;
             selectedIndex = -1;
             var h = SelectionChanged;
-            if (h != null && XamlLoader.Loading == 0) h(this, new SelectionChangedEventArgs(new List<object>(), new List<object>()) { OriginalSource = this });
+            if (h != null && XamlLoader.Loading == 0) h(this, new SelectionChangedEventArgs(new List<object>()));
         }
     }
 

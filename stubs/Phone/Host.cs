@@ -1,5 +1,5 @@
 // Stand-in for the Windows Phone 7 device and shell: device state, the phone's web request setup and certificate
-// store, and the automation API (Phone, IPhoneScreen, TestScreen) that the console host and the tests drive.
+// store, and the automation API (Phone, IPhoneScreen) that the console host and the tests drive.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -35,27 +35,6 @@ namespace PhoneStandIn
 
     /// <summary>A screen whose Pump is called by the Phone's waits (the console host answers boxes there).</summary>
     public interface IPumpingScreen { void Pump(); }
-
-    /// <summary>Answers from queues and records every message box text and launcher line.</summary>
-    public class TestScreen : IPhoneScreen
-    {
-        public Queue<MessageBoxResult> Answers = new Queue<MessageBoxResult>();
-        public Queue<int?> GuideAnswers = new Queue<int?>();
-        public List<string> Shown = new List<string>();
-        public List<string> Captions = new List<string>();
-
-        public MessageBoxResult ShowMessageBox(string text, string caption, MessageBoxButton button)
-        {
-            lock (Shown) { Shown.Add(text); Captions.Add(caption); }
-            lock (Answers) return Answers.Count > 0 ? Answers.Dequeue() : MessageBoxResult.OK;
-        }
-        public int? ShowGuideMessageBox(string title, string text, string[] buttons)
-        {
-            lock (Shown) { Shown.Add(text); Captions.Add(title); }
-            lock (GuideAnswers) return GuideAnswers.Count > 0 ? GuideAnswers.Dequeue() : null;
-        }
-        public void ShowLauncher(string what) { lock (Shown) { Shown.Add(what); Captions.Add(""); } }
-    }
 
     /// <summary>The device's state, set by the host or a test. Reset() restores the defaults (the trusted root stays).</summary>
     public static class PhoneDevice
@@ -122,7 +101,6 @@ namespace PhoneStandIn
         internal static readonly List<Popup> OpenPopups = new List<Popup>();
         internal static readonly HashSet<DispatcherTimer> Timers = new HashSet<DispatcherTimer>();
         internal static readonly List<GeoCoordinateWatcher> Watchers = new List<GeoCoordinateWatcher>();
-        internal static readonly List<Exception> Errors = new List<Exception>();
         internal static Dictionary<string, object> State = new Dictionary<string, object>();
         private static bool prefixes;
 
@@ -130,8 +108,6 @@ namespace PhoneStandIn
 
         internal static void ReportUnhandled(Exception ex)
         {
-            try { if (Application.Current != null && Application.Current.RaiseUnhandled(ex)) return; } catch (Exception) { }
-            lock (Errors) Errors.Add(ex);
             Console.Error.WriteLine("Unhandled exception in the app: " + ex);
         }
 
@@ -192,10 +168,11 @@ namespace PhoneStandIn
                 var r = (HttpWebRequest)ctor.Invoke(new object[] { uri });
                 r.AllowReadStreamBuffering = true;
                 r.ServerCertificateValidationCallback = Validate;
-                // The phone reaches the world only through the proxy (the servers stand-in): with no proxy
-                // for this address, requests go to a closed loopback port instead of the address itself.
+                // The phone reaches the world only through the proxy (the servers stand-in): with no network
+                // (no Wi-Fi and no cellular data), or with no proxy for this address, requests go to a closed
+                // loopback port instead of the address itself.
                 var proxy = r.Proxy;
-                if (!uri.IsLoopback && (proxy == null || proxy.IsBypassed(uri))) r.Proxy = new WebProxy("http://127.0.0.1:9");
+                if (!PhoneDevice.NetworkAvailable || (!uri.IsLoopback && (proxy == null || proxy.IsBypassed(uri)))) r.Proxy = new WebProxy("http://127.0.0.1:9");
                 return r;
             }
         }
@@ -229,8 +206,6 @@ namespace PhoneStandIn
         public PhoneApplicationFrame Frame { get; private set; }
         public PhoneApplicationPage Page => Frame?.Content as PhoneApplicationPage;
         public bool IsClosed { get; private set; }
-        /// <summary>Exceptions that escaped the app's queued work and callbacks (printed as well).</summary>
-        public IList<Exception> Errors { get { lock (PhoneRuntime.Errors) return PhoneRuntime.Errors.ToList(); } }
 
         public static Phone Start(Assembly app, string dataFolder, IPhoneScreen screen)
         {
@@ -245,7 +220,6 @@ namespace PhoneStandIn
             phone.Run(() =>
             {
                 phone.CreateApp();
-                PhoneApplicationService.Current?.RaiseLaunching();
                 phone.Frame.NavigateNow(new Uri(start, UriKind.Relative), NavigationMode.New, null);
             });
             phone.Idle();
@@ -261,7 +235,6 @@ namespace PhoneStandIn
             PhoneRuntime.State = new Dictionary<string, object>();
             PhoneRuntime.Focused = null;
             lock (PhoneRuntime.OpenPopups) PhoneRuntime.OpenPopups.Clear();
-            lock (PhoneRuntime.Errors) PhoneRuntime.Errors.Clear();
             IsolatedStorageSettings.Reset();
             Application.Current = null;
             PhoneApplicationService.Current = null;
@@ -387,8 +360,8 @@ namespace PhoneStandIn
                 if (e is ButtonBase b) { b.RaiseClick(); return; }
                 foreach (var down in new[] { true, false })
                 {
-                    var args = new MouseButtonEventArgs { Position = new Point(x, y), OriginalSource = e };
-                    for (UIElement u = e; u != null && !args.Handled; u = u.parent) u.RaiseMouse(down, args);
+                    var args = new MouseButtonEventArgs { Position = new Point(x, y) };
+                    for (UIElement u = e; u != null; u = u.parent) u.RaiseMouse(down, args);
                 }
             });
         }
@@ -463,7 +436,7 @@ namespace PhoneStandIn
             Act(() =>
             {
                 currentUri = Frame.CurrentSource;
-                (Page as System.Windows.Controls.Page)?.CallNavigatedFrom(new NavigationEventArgs(null, new Uri("app://external/"), NavigationMode.New));
+                (Page as System.Windows.Controls.Page)?.CallNavigatedFrom(new NavigationEventArgs());
                 PhoneApplicationService.Current?.RaiseDeactivated();
                 IsolatedStorageSettings.SaveIfLoaded();
                 StopDeviceWork();
@@ -487,8 +460,7 @@ namespace PhoneStandIn
 
         private void CloseNow()
         {
-            (Page as System.Windows.Controls.Page)?.CallNavigatedFrom(new NavigationEventArgs(null, new Uri("app://external/"), NavigationMode.Back));
-            PhoneApplicationService.Current?.RaiseClosing();
+            (Page as System.Windows.Controls.Page)?.CallNavigatedFrom(new NavigationEventArgs());
             IsolatedStorageSettings.SaveIfLoaded();
             StopDeviceWork();
             IsClosed = true;

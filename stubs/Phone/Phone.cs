@@ -21,15 +21,9 @@ using PhoneStandIn;
 
 namespace System.Windows.Navigation
 {
-    public enum NavigationMode { New, Back, Forward, Refresh, Reset }
+    public enum NavigationMode { New, Back }
 
-    public class NavigationEventArgs : EventArgs
-    {
-        public NavigationEventArgs(object content, Uri uri, NavigationMode mode) { Content = content; Uri = uri; NavigationMode = mode; }
-        public object Content { get; private set; }
-        public Uri Uri { get; private set; }
-        public NavigationMode NavigationMode { get; private set; }
-    }
+    public class NavigationEventArgs : EventArgs { }
 
     public sealed class JournalEntry
     {
@@ -65,7 +59,6 @@ namespace System.Windows.Navigation
         public bool CanGoBack => frame.CanGoBack;
         public IEnumerable<JournalEntry> BackStack => frame.BackStack;
         public JournalEntry RemoveBackEntry() => frame.RemoveBackEntry();
-        public Uri CurrentSource => frame.CurrentSource;
     }
 }
 
@@ -114,7 +107,7 @@ namespace System.Windows.Controls
             var old = Content as Page;
             if (old != null)
             {
-                old.CallNavigatedFrom(new NavigationEventArgs(page, uri, mode));
+                old.CallNavigatedFrom(new NavigationEventArgs());
                 if (mode == NavigationMode.New) lock (backStack) backStack.Insert(0, new JournalEntry(CurrentSource, (PhoneApplicationPage)old));
             }
             if (Service == null) Service = new NavigationService((PhoneApplicationFrame)this);
@@ -122,7 +115,7 @@ namespace System.Windows.Controls
             CurrentSource = uri;
             page.NavigationService = Service;
             page.NavigationContext = new NavigationContext(uri);
-            page.CallNavigatedTo(new NavigationEventArgs(page, uri, mode));
+            page.CallNavigatedTo(new NavigationEventArgs());
             RaiseLoadedTree(page);
         }
 
@@ -137,8 +130,8 @@ namespace System.Windows.Controls
 
 namespace Microsoft.Phone.Controls
 {
-    public enum SupportedPageOrientation { Portrait = 1, Landscape = 2, PortraitOrLandscape = 3 }
-    public enum PageOrientation { None = 0, Portrait = 1, Landscape = 2, PortraitUp = 5, PortraitDown = 9, LandscapeLeft = 18, LandscapeRight = 34 }
+    public enum SupportedPageOrientation { Portrait = 1 }
+    public enum PageOrientation { None = 0, Portrait = 1 }
 
     public class PhoneApplicationFrame : Frame { }
 
@@ -204,8 +197,6 @@ namespace Microsoft.Phone.Shell
 
     public class ApplicationBarMenuItem
     {
-        public ApplicationBarMenuItem() { }
-        public ApplicationBarMenuItem(string text) { Text = text; }
         public string Text { get; set; }
         public bool IsEnabled { get; set; } = true;
         public event EventHandler Click;
@@ -214,19 +205,11 @@ namespace Microsoft.Phone.Shell
 
     public class ApplicationBarIconButton : ApplicationBarMenuItem
     {
-        public ApplicationBarIconButton() { }
-        public ApplicationBarIconButton(Uri iconUri) { IconUri = iconUri; }
         public Uri IconUri { get; set; }
     }
 
-    public sealed class LaunchingEventArgs : EventArgs { }
-    public sealed class ClosingEventArgs : EventArgs { }
     public sealed class DeactivatedEventArgs : EventArgs { }
-    public sealed class ActivatedEventArgs : EventArgs
-    {
-        internal ActivatedEventArgs(bool preserved) { IsApplicationInstancePreserved = preserved; }
-        public bool IsApplicationInstancePreserved { get; private set; }
-    }
+    public sealed class ActivatedEventArgs : EventArgs { }
 
     /// <summary>Lifetime events are raised by the host; State lives as long as the host keeps the app.</summary>
     public class PhoneApplicationService
@@ -234,14 +217,10 @@ namespace Microsoft.Phone.Shell
         public PhoneApplicationService() { Current = this; }
         public static PhoneApplicationService Current { get; internal set; }
         public IDictionary<string, object> State => PhoneRuntime.State;
-        public event EventHandler<LaunchingEventArgs> Launching;
         public event EventHandler<ActivatedEventArgs> Activated;
         public event EventHandler<DeactivatedEventArgs> Deactivated;
-        public event EventHandler<ClosingEventArgs> Closing;
-        internal void RaiseLaunching() { var h = Launching; if (h != null) h(this, new LaunchingEventArgs()); }
-        internal void RaiseActivated() { var h = Activated; if (h != null) h(this, new ActivatedEventArgs(false)); }
+        internal void RaiseActivated() { var h = Activated; if (h != null) h(this, new ActivatedEventArgs()); }
         internal void RaiseDeactivated() { var h = Deactivated; if (h != null) h(this, new DeactivatedEventArgs()); }
-        internal void RaiseClosing() { var h = Closing; if (h != null) h(this, new ClosingEventArgs()); }
     }
 }
 
@@ -261,20 +240,18 @@ namespace Microsoft.Phone
 
 namespace Microsoft.Phone.Tasks
 {
-    public enum MarketplaceContentType { Applications = 1, Music = 2 }
+    public enum MarketplaceContentType { Applications = 1 }
 
     public sealed class SmsComposeTask
     {
-        public string To { get; set; }
         public string Body { get; set; }
-        public void Show() { PhoneRuntime.Launch("SMS: " + (string.IsNullOrEmpty(To) ? "" : To + ": ") + Body); }
+        public void Show() { PhoneRuntime.Launch("SMS: " + Body); }
     }
     public sealed class EmailComposeTask
     {
-        public string To { get; set; }
         public string Subject { get; set; }
         public string Body { get; set; }
-        public void Show() { PhoneRuntime.Launch("E-mail: " + (string.IsNullOrEmpty(To) ? "" : To + ": ") + Subject + " / " + Body); }
+        public void Show() { PhoneRuntime.Launch("E-mail: " + Subject + " / " + Body); }
     }
     public sealed class WebBrowserTask
     {
@@ -318,14 +295,12 @@ namespace Microsoft.Phone.Info
 namespace Microsoft.Phone.Net.NetworkInformation
 {
     public enum ConnectState { Disconnected, Connected }
-    public enum NetworkInterfaceType { None = 0, Ethernet = 6, Wireless80211 = 71, MobileBroadbandGsm = 145, MobileBroadbandCdma = 146 }
 
     public class NetworkInterfaceInfo
     {
-        internal NetworkInterfaceInfo(string name, NetworkInterfaceType type) { InterfaceName = name; InterfaceType = type; InterfaceState = ConnectState.Connected; }
+        internal NetworkInterfaceInfo(string name) { InterfaceName = name; InterfaceState = ConnectState.Connected; }
         public string InterfaceName { get; private set; }
         public ConnectState InterfaceState { get; private set; }
-        public NetworkInterfaceType InterfaceType { get; private set; }
     }
 
     /// <summary>The connected Wi-Fi network, as the device state names it.</summary>
@@ -335,7 +310,7 @@ namespace Microsoft.Phone.Net.NetworkInformation
         public NetworkInterfaceList()
         {
             var wifi = PhoneDevice.ConnectedWifi;
-            if (wifi != null) list.Add(new NetworkInterfaceInfo(wifi, NetworkInterfaceType.Wireless80211));
+            if (wifi != null) list.Add(new NetworkInterfaceInfo(wifi));
         }
         public IEnumerator<NetworkInterfaceInfo> GetEnumerator() => list.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => list.GetEnumerator();
@@ -344,17 +319,9 @@ namespace Microsoft.Phone.Net.NetworkInformation
     public static class DeviceNetworkInformation
     {
         public static bool IsWiFiEnabled => PhoneDevice.WifiEnabled;
-        public static bool IsCellularDataEnabled => PhoneDevice.Cellular;
-        public static bool IsNetworkAvailable => PhoneDevice.NetworkAvailable;
     }
 
-    public class NetworkInterface : System.Net.NetworkInformation.NetworkInterface
-    {
-        public static NetworkInterfaceType NetworkInterfaceType
-        {
-            get { return PhoneDevice.ConnectedWifi != null ? NetworkInterfaceType.Wireless80211 : PhoneDevice.Cellular ? NetworkInterfaceType.MobileBroadbandCdma : NetworkInterfaceType.None; }
-        }
-    }
+    public class NetworkInterface : System.Net.NetworkInformation.NetworkInterface { }
 }
 
 namespace System.Net.NetworkInformation
@@ -378,7 +345,7 @@ namespace System.Net
 namespace System.IO.IsolatedStorage
 {
     /// <summary>Application settings kept in a file in the host's data folder (types kept: string, bool, int, long, double).</summary>
-    public sealed class IsolatedStorageSettings : IEnumerable<KeyValuePair<string, object>>
+    public sealed class IsolatedStorageSettings
     {
         private static IsolatedStorageSettings app;
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
@@ -405,8 +372,6 @@ namespace System.IO.IsolatedStorage
         internal static void Reset() { lock (typeof(IsolatedStorageSettings)) app = null; }
         internal static void SaveIfLoaded() { var a = app; if (a != null) a.Save(); }
 
-        public int Count { get { lock (values) return values.Count; } }
-        public ICollection Keys { get { lock (values) return values.Keys.ToArray(); } }
         public bool Contains(string key) { lock (values) return values.ContainsKey(key); }
         public void Add(string key, object value) { lock (values) values.Add(key, value); }
         public bool Remove(string key) { lock (values) return values.Remove(key); }
@@ -448,9 +413,6 @@ namespace System.IO.IsolatedStorage
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllBytes(file, ms.ToArray());
         }
-
-        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() { lock (values) return values.ToList().GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
 
@@ -469,7 +431,7 @@ namespace Microsoft.Xna.Framework
 
 namespace Microsoft.Xna.Framework.GamerServices
 {
-    public enum MessageBoxIcon { None, Alert, Error, Warning }
+    public enum MessageBoxIcon { None }
 
     public static class Guide
     {
@@ -513,9 +475,9 @@ namespace Microsoft.Xna.Framework.GamerServices
 
 namespace System.Device.Location
 {
-    public enum GeoPositionAccuracy { Default, High }
+    public enum GeoPositionAccuracy { Default }
     public enum GeoPositionStatus { Ready, Initializing, NoData, Disabled }
-    public enum GeoPositionPermission { Unknown, Granted, Denied }
+    public enum GeoPositionPermission { Unknown, Granted }
 
     public class GeoCoordinate : IEquatable<GeoCoordinate>
     {
@@ -538,10 +500,8 @@ namespace System.Device.Location
 
     public class GeoPosition<T>
     {
-        public GeoPosition() { }
-        public GeoPosition(DateTimeOffset timestamp, T position) { Timestamp = timestamp; Location = position; }
+        public GeoPosition(T position) { Location = position; }
         public T Location { get; set; }
-        public DateTimeOffset Timestamp { get; set; }
     }
 
     public class GeoPositionChangedEventArgs<T> : EventArgs
@@ -560,9 +520,7 @@ namespace System.Device.Location
     public class GeoCoordinateWatcher : IDisposable
     {
         private bool started;
-        public GeoCoordinateWatcher() : this(GeoPositionAccuracy.Default) { }
-        public GeoCoordinateWatcher(GeoPositionAccuracy desiredAccuracy) { DesiredAccuracy = desiredAccuracy; Status = GeoPositionStatus.Disabled; Position = new GeoPosition<GeoCoordinate>(DateTimeOffset.MinValue, GeoCoordinate.Unknown); }
-        public GeoPositionAccuracy DesiredAccuracy { get; private set; }
+        public GeoCoordinateWatcher(GeoPositionAccuracy desiredAccuracy) { Status = GeoPositionStatus.Disabled; Position = new GeoPosition<GeoCoordinate>(GeoCoordinate.Unknown); }
         public double MovementThreshold { get; set; }
         public GeoPositionPermission Permission => GeoPositionPermission.Granted;
         public GeoPositionStatus Status { get; private set; }
@@ -592,7 +550,7 @@ namespace System.Device.Location
                 if (!started) return;
                 if (fix == null) { if (starting) SetStatus(GeoPositionStatus.Initializing); return; }
                 SetStatus(GeoPositionStatus.Ready);
-                Position = new GeoPosition<GeoCoordinate>(DateTimeOffset.Now, new GeoCoordinate(fix.Latitude, fix.Longitude));
+                Position = new GeoPosition<GeoCoordinate>(new GeoCoordinate(fix.Latitude, fix.Longitude));
                 var h = PositionChanged;
                 if (h != null && started) h(this, new GeoPositionChangedEventArgs<GeoCoordinate>(Position));
             }
@@ -614,18 +572,14 @@ namespace Microsoft.Phone.Controls.Maps
     public abstract class CredentialsProvider { }
     public class ApplicationIdCredentialsProvider : CredentialsProvider
     {
-        public ApplicationIdCredentialsProvider() { }
-        public ApplicationIdCredentialsProvider(string applicationId) { ApplicationId = applicationId; }
-        public string ApplicationId { get; set; }
+        public ApplicationIdCredentialsProvider(string applicationId) { }
     }
 
     public abstract class MapMode { }
     public class RoadMode : MapMode { }
     public class AerialMode : MapMode
     {
-        public AerialMode() { }
-        public AerialMode(bool labels) { ShouldDisplayLabels = labels; }
-        public bool ShouldDisplayLabels { get; set; }
+        public AerialMode(bool labels) { }
     }
 
     public class MapEventArgs : EventArgs { }
@@ -635,21 +589,13 @@ namespace Microsoft.Phone.Controls.Maps
         public PositionOrigin(double x, double y) : this() { X = x; Y = y; }
         public double X { get; set; }
         public double Y { get; set; }
-        public static PositionOrigin TopLeft => new PositionOrigin(0, 0);
         public static PositionOrigin Center => new PositionOrigin(0.5, 0.5);
     }
 
-    /// <summary>Keeps its children with their locations.</summary>
+    /// <summary>Keeps its children.</summary>
     public class MapLayer : Panel
     {
-        public void AddChild(UIElement element, GeoCoordinate location, PositionOrigin origin)
-        {
-            SetPosition(element, location);
-            element.Attached["MapLayer.PositionOrigin"] = origin;
-            Children.Add(element);
-        }
-        public static void SetPosition(DependencyObject element, GeoCoordinate location) { element.Attached["MapLayer.Position"] = location; }
-        public static GeoCoordinate GetPosition(DependencyObject element) { object v; return element.Attached.TryGetValue("MapLayer.Position", out v) ? (GeoCoordinate)v : null; }
+        public void AddChild(UIElement element, GeoCoordinate location, PositionOrigin origin) { Children.Add(element); }
     }
 
     /// <summary>Keeps its view; ViewChangeEnd is queued after each change. The viewport is the 480×800 screen.</summary>

@@ -19,8 +19,6 @@ namespace System.Windows
     {
         private readonly Dispatcher dispatcher = PhoneRuntime.Dispatcher;
         public Dispatcher Dispatcher => dispatcher ?? PhoneRuntime.Dispatcher;
-        public bool CheckAccess() => Dispatcher == null || Dispatcher.CheckAccess();
-        internal Dictionary<string, object> Attached = new Dictionary<string, object>();
     }
 
     public enum Visibility { Visible, Collapsed }
@@ -29,14 +27,13 @@ namespace System.Windows
     public enum TextWrapping { NoWrap, Wrap }
     public enum GridUnitType { Auto, Pixel, Star }
     public enum MessageBoxButton { OK, OKCancel }
-    public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
+    public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2 }
 
     public struct Point
     {
         public Point(double x, double y) : this() { X = x; Y = y; }
         public double X { get; set; }
         public double Y { get; set; }
-        public override string ToString() => X.ToString(CultureInfo.InvariantCulture) + "," + Y.ToString(CultureInfo.InvariantCulture);
     }
 
     public struct Thickness
@@ -57,18 +54,8 @@ namespace System.Windows
         public static GridLength Auto => new GridLength(1, GridUnitType.Auto);
     }
 
-    public class RoutedEventArgs : EventArgs
-    {
-        public object OriginalSource { get; internal set; }
-    }
+    public class RoutedEventArgs : EventArgs { }
     public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
-
-    public class ApplicationUnhandledExceptionEventArgs : EventArgs
-    {
-        public ApplicationUnhandledExceptionEventArgs(Exception ex, bool handled) { ExceptionObject = ex; Handled = handled; }
-        public Exception ExceptionObject { get; set; }
-        public bool Handled { get; set; }
-    }
 
     public class UIElement : DependencyObject
     {
@@ -89,7 +76,7 @@ namespace System.Windows
             var h = down ? MouseLeftButtonDown : MouseLeftButtonUp;
             if (h != null) h(this, e);
         }
-        internal void RaiseFocus(bool got) { var h = got ? GotFocus : LostFocus; if (h != null) h(this, new RoutedEventArgs { OriginalSource = this }); }
+        internal void RaiseFocus(bool got) { var h = got ? GotFocus : LostFocus; if (h != null) h(this, new RoutedEventArgs()); }
         // Notifies two-way bindings that a target property changed.
         internal void Changed(string property)
         {
@@ -109,7 +96,6 @@ namespace System.Windows
         public Thickness Margin { get; set; }
         public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Stretch;
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
-        public DependencyObject Parent => parent;
         public event RoutedEventHandler Loaded;
 
         public object DataContext
@@ -128,7 +114,7 @@ namespace System.Windows
             return null;
         }
 
-        internal void RaiseLoaded() { var h = Loaded; if (h != null) h(this, new RoutedEventArgs { OriginalSource = this }); }
+        internal void RaiseLoaded() { var h = Loaded; if (h != null) h(this, new RoutedEventArgs()); }
     }
 
     public abstract class Application
@@ -139,7 +125,6 @@ namespace System.Windows
         public static Application Current { get { return current; } internal set { current = value; } }
         public UIElement RootVisual { get; set; }
         public System.Collections.IList ApplicationLifetimeObjects => lifetimeObjects;
-        public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
 
         public static void LoadComponent(object component, Uri resourceLocator)
         {
@@ -153,16 +138,7 @@ namespace System.Windows
         public static StreamResourceInfo GetResourceStream(Uri uriResource)
         {
             var s = PhoneRuntime.OpenResource(uriResource, null);
-            return s == null ? null : new StreamResourceInfo(s, null);
-        }
-
-        internal bool RaiseUnhandled(Exception ex)
-        {
-            var h = UnhandledException;
-            if (h == null) return false;
-            var e = new ApplicationUnhandledExceptionEventArgs(ex, false);
-            h(this, e);
-            return e.Handled;
+            return s == null ? null : new StreamResourceInfo(s);
         }
     }
 
@@ -187,27 +163,24 @@ namespace System.Windows.Resources
 {
     public class StreamResourceInfo
     {
-        public StreamResourceInfo(Stream stream, string contentType) { Stream = stream; ContentType = contentType; }
+        public StreamResourceInfo(Stream stream) { Stream = stream; }
         public Stream Stream { get; private set; }
-        public string ContentType { get; private set; }
     }
 }
 
 namespace System.Windows.Input
 {
-    public enum Key { None = 0, Back = 1, Tab = 2, Enter = 3, Escape = 8, Space = 9, Unknown = 255 }
+    public enum Key { None = 0, Enter = 3 }
 
     public class MouseButtonEventArgs : RoutedEventArgs
     {
         internal Point Position;
         public Point GetPosition(UIElement relativeTo) => Position;
-        public bool Handled { get; set; }
     }
     public delegate void MouseButtonEventHandler(object sender, MouseButtonEventArgs e);
 
     public class KeyEventArgs : RoutedEventArgs
     {
-        public KeyEventArgs(Key key) { Key = key; }
         public Key Key { get; private set; }
     }
     public delegate void KeyEventHandler(object sender, KeyEventArgs e);
@@ -234,19 +207,6 @@ namespace System.Windows.Threading
         public bool CheckAccess() => Thread.CurrentThread == thread;
 
         public DispatcherOperation BeginInvoke(Action a) { Post(a); return new DispatcherOperation(); }
-
-        public DispatcherOperation BeginInvoke(Delegate d, params object[] args)
-        {
-            Post(() =>
-            {
-                try { d.DynamicInvoke(args); }
-                catch (TargetInvocationException ex) when (ex.InnerException != null)
-                {
-                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
-                }
-            });
-            return new DispatcherOperation();
-        }
 
         internal void Post(Action a)
         {
@@ -284,11 +244,6 @@ namespace System.Windows.Threading
         private readonly Dispatcher dispatcher = PhoneRuntime.Dispatcher;
         public TimeSpan Interval { get; set; }
         public event EventHandler Tick;
-        public bool IsEnabled
-        {
-            get { return timer != null; }
-            set { if (value) Start(); else Stop(); }
-        }
 
         public void Start()
         {
@@ -324,7 +279,7 @@ namespace System.Windows.Threading
 
 namespace System.Windows.Media
 {
-    public enum Stretch { None, Fill, Uniform, UniformToFill }
+    public enum Stretch { None, Fill, Uniform }
 
     public struct Color
     {
@@ -333,7 +288,6 @@ namespace System.Windows.Media
         public byte G { get; set; }
         public byte B { get; set; }
         public static Color FromArgb(byte a, byte r, byte g, byte b) { return new Color { A = a, R = r, G = g, B = b }; }
-        public override string ToString() => "#" + A.ToString("X2") + R.ToString("X2") + G.ToString("X2") + B.ToString("X2");
     }
 
     public static class Colors
@@ -341,9 +295,6 @@ namespace System.Windows.Media
         public static Color Black => Color.FromArgb(255, 0, 0, 0);
         public static Color White => Color.FromArgb(255, 255, 255, 255);
         public static Color Red => Color.FromArgb(255, 255, 0, 0);
-        public static Color Green => Color.FromArgb(255, 0, 128, 0);
-        public static Color Blue => Color.FromArgb(255, 0, 0, 255);
-        public static Color Yellow => Color.FromArgb(255, 255, 255, 0);
         public static Color Orange => Color.FromArgb(255, 255, 165, 0);
         public static Color Gray => Color.FromArgb(255, 128, 128, 128);
         public static Color Transparent => Color.FromArgb(0, 255, 255, 255);
@@ -367,10 +318,8 @@ namespace System.Windows.Media
     public abstract class Brush : DependencyObject { }
     public class SolidColorBrush : Brush
     {
-        public SolidColorBrush() { }
         public SolidColorBrush(Color color) { Color = color; }
         public Color Color { get; set; }
-        public override string ToString() => Color.ToString();
     }
     public class ImageBrush : Brush
     {
@@ -390,10 +339,6 @@ namespace System.Windows.Media
         public double CenterX { get; set; }
         public double CenterY { get; set; }
         public double Rotation { get; set; }
-        public double ScaleX { get; set; } = 1;
-        public double ScaleY { get; set; } = 1;
-        public double TranslateX { get; set; }
-        public double TranslateY { get; set; }
     }
 }
 
