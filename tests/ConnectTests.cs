@@ -122,7 +122,9 @@ namespace WlanDialer.Tests
                 Assert.True(t.WaitText("btn_conn", "连接"));
                 Assert.InRange(sw.ElapsedMilliseconds, 3900, 8000);
                 Assert.True(t.WaitText("txtState", "请先连接ChinaNet再进行登录"));
-                Assert.True(t.Phone.WaitFor(() => !t.Servers.Gateway.LoggedIn));
+                // With no network the logoff cannot be sent.
+                Assert.True(t.WaitSaw("网络异常，无法断开"));
+                Assert.True(t.Servers.Gateway.LoggedIn);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -104,9 +105,11 @@ namespace WlanDialer.Tests
                 t.Phone.Tap("imageGoDetail");
                 Assert.True(t.Phone.WaitFor(() => t.Phone.Page is Views.AccessPointPage));
                 Assert.True(t.WaitText("txtName", "王府井电信营业厅"));
+                // The province and city come from the hotspot's row of the seed data.
+                var row = File.ReadLines(Path.Combine(AppContext.BaseDirectory, "data", "hotspots.txt")).First(l => l.StartsWith("110101001|")).Split('|');
                 var expected = new[]
                 {
-                    "txtType", "营业厅", "txtProvince", "北京市", "txtCity", "北京市", "txtDistrict", "东城区",
+                    "txtType", "营业厅", "txtProvince", row[3], "txtCity", row[4], "txtDistrict", "东城区",
                     "txtAddress", "东城区王府井大街255号", "txtLandmark", "东方广场", "txtCoverage", "室内",
                     "txtopen_mon", "08:30 - 18:00", "txtopen_tue", "08:30 - 18:00", "txtopen_wed", "08:30 - 18:00",
                     "txtopen_thu", "08:30 - 18:00", "txtopen_fri", "08:30 - 18:00", "txtopen_sat", "09:00 - 17:00",
