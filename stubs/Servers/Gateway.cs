@@ -105,7 +105,7 @@ namespace WlanServers
             if (session != null && session.RemainingMs >= 0)
             {
                 session.RemainingMs = Math.Max(0, session.RemainingMs - (long)(now - lastTick).TotalMilliseconds);
-                if (session.RemainingMs == 0) { op.Note("gateway: time used up, session of " + session.Name + " ended"); session = null; }
+                if (session.RemainingMs == 0) { op.Log("gateway: time used up, session of " + session.Name + " ended"); session = null; }
             }
             lastTick = now;
         }
@@ -139,13 +139,13 @@ namespace WlanServers
                     if (a.State != "normal" && a.State != "package") return AuthReply(100, null, "Account " + a.State);
                     if (a.RemainingMs == 0) return AuthReply(100, null, "No time left");
                     lock (this) { Tick(); session = a; lastTick = DateTime.UtcNow; }
-                    op.Note("gateway: " + a.Name + " logged in");
+                    op.Log("gateway: " + a.Name + " logged in");
                     return AuthReply(50, Base + "logoff", "Login succeeded");
                 case "/wispr/logoff":
                 case "/wispr/abort":
                     string was = SessionUser;
                     EndSession();
-                    if (was != null) op.Note("gateway: " + was + " logged off");
+                    if (was != null) op.Log("gateway: " + was + " logged off");
                     return Reply("LogoffReply", "<MessageType>130</MessageType><ResponseCode>" + (was == null ? 255 : 150) + "</ResponseCode>");
                 case "/wispr/time":
                     Account t = Find(f.Get("UserName"));

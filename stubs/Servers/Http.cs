@@ -150,11 +150,6 @@ namespace WlanServers
             if (Echo) Console.WriteLine(line);
         }
 
-        public void Note(string line)
-        {
-            Log(line);
-        }
-
         /// <summary>Sends an SMS to a phone; code is the secret it carries (code or password).</summary>
         public void Sms(string phone, string text, string code)
         {
@@ -164,7 +159,7 @@ namespace WlanServers
                 Outbox.Add(line);
                 if (code != null) lastCode[phone] = code;
             }
-            Note(line);
+            Log(line);
         }
 
         public string LastCode(string phone) { lock (this) return Http.Get(lastCode, phone); }

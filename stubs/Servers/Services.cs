@@ -79,7 +79,7 @@ namespace WlanServers
         {
             if (req.Path != "/Update/comment") return HttpResponse.NotFound();
             Comments.Add(req.BodyText);
-            op.Note("Feedback: " + req.BodyText);
+            op.Log("Feedback: " + req.BodyText);
             return HttpResponse.Text("ok");
         }
     }
@@ -276,7 +276,7 @@ namespace WlanServers
                     string id = Session(req, resp);
                     string code = Http.Pick("ABCDEFGHJKLMNPQRSTUVWXYZ23456789", 4);
                     Sessions[id] = code;
-                    op.Note("captcha for session " + id + ": " + code);
+                    op.Log("captcha for session " + id + ": " + code);
                     resp.Body = Image();
                     return resp;
                 }
