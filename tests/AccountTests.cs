@@ -220,7 +220,12 @@ namespace WlanDialer.Tests
                 Assert.True(t.WaitText("txtAccount", "18931000002"));
                 Assert.Equal("", Pwd(t));
                 Assert.True(t.WaitText("txtAccountLocation", "上海"));
-                // The page that passed the values each time left the back stack.
+                // The page that passed the values each time left the back stack; a visit to the
+                // buy page and back leaves it as it was.
+                t.Phone.Tap("btnBuy");
+                Assert.True(t.Phone.WaitFor(() => t.Phone.Page is Views.FreePage));
+                t.Phone.Back();
+                Assert.True(t.Phone.WaitFor(() => t.Phone.Page is Views.AccountPage));
                 t.Phone.Back();
                 Assert.IsType<Views.MainUIPage>(t.Phone.Page);
             }

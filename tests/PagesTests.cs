@@ -74,7 +74,7 @@ namespace WlanDialer.Tests
                 Assert.Equal("当前未连接网络!", Last(t));
                 PhoneDevice.SetWifi(true, "Office");
                 t.Phone.Tap("btnSendEmail");
-                Assert.Equal("E-mail: " + Recommend + " / 邮件内容测试。", Last(t));
+                Assert.Equal("E-mail: 天翼宽带WiFi（ChinaNet)客户端 / " + Recommend, Last(t));
             }
         }
 

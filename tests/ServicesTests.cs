@@ -110,6 +110,10 @@ namespace WlanDialer.Tests
                 t.Open<Views.CommentPage>("意见反馈");
                 Assert.Equal("连接很慢", t.Text("txtDetail"));
                 Assert.Empty(t.Servers.Feedback.Comments);
+                t.Phone.Tap("btnOK"); // sent now: the draft is gone
+                Assert.True(t.Phone.WaitFor(() => t.Phone.Page is Views.MainUIPage));
+                t.Open<Views.CommentPage>("意见反馈");
+                Assert.Equal("反馈信息", t.Text("txtDetail"));
             }
         }
 
@@ -283,6 +287,13 @@ namespace WlanDialer.Tests
                 Assert.True(t.Phone.WaitFor(() => Captcha(t) != image && t.Servers.FreeTrial.Captcha != null));
                 Assert.IsType<Views.FreePage>(t.Phone.Page);
                 Assert.Null(t.Servers.Gateway.FindByNumber(Phone));
+
+                int shown = Count(t, "");
+                var proxy = WebRequest.DefaultWebProxy;
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+                t.Phone.Tap("btnok"); // the submit fails: its error is shown
+                Assert.True(t.Phone.WaitFor(() => Count(t, "") > shown));
+                WebRequest.DefaultWebProxy = proxy;
 
                 t.Phone.Back();
                 PhoneStandIn.PhoneDevice.SetWifi(false, null);

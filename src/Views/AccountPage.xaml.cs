@@ -87,8 +87,9 @@ namespace WlanDialer.Views
             {
                 getPwdtimer.Stop();
                 count = 16;
-                btnGetpwd.IsEnabled = true;
                 btnGetpwd.Content = "获取密码";
+                // Enabled again only if the account now in the box may get a password.
+                txtAccount_TextChanged(null, null);
             }
         }
 
@@ -450,8 +451,8 @@ namespace WlanDialer.Views
                 }
 
                 // The page that passed these values is removed from the back stack, so Back does
-                // not return to it.
-                if (NavigationService.CanGoBack)
+                // not return to it. Coming back to this page from another removes nothing more.
+                if (NavigationService.CanGoBack && e.NavigationMode == NavigationMode.New)
                 {
                     NavigationService.RemoveBackEntry();
                 }

@@ -84,8 +84,8 @@ namespace WlanDialer.Views
 
         /// <summary>
         /// Runs as the HttpUtil result callback, so UI work goes through Dispatcher. A null info
-        /// shows nothing and stores nothing. Any status other than OK keeps the text as a draft for
-        /// next time.
+        /// shows nothing and stores nothing. OK drops any kept draft; any other status keeps the
+        /// text as a draft for next time.
         /// </summary>
         private void ShowHttpUpdateResult(HttpResInfo info)
         {
@@ -93,6 +93,8 @@ namespace WlanDialer.Views
             {
                 if (info.status.Equals(HttpStatusCode.OK))
                 {
+                    // A draft kept from an earlier failed send has now been sent.
+                    settings.Remove(SettingKey);
                     Dispatcher.BeginInvoke(() =>
                     {
                         MessageBox.Show("亲爱的用户，您的反馈信息我们已经收到，我们会认真考虑您的反馈信息，非常感谢您对我们产品的支持和厚爱!");

@@ -161,7 +161,7 @@ namespace WlanDialer.Views
                     content = content.Replace("\n", "");
 
                     string regMsg = "margin-right:15px;>(.+?)</div></strong>";
-                    content = FixWisprData(regMsg, content, 1);
+                    content = FixWisprData(regMsg, content, 1) ?? "未知错误";
 
                     Dispatcher.BeginInvoke(() =>
                     {
@@ -185,22 +185,29 @@ namespace WlanDialer.Views
             }
             catch(Exception e)
             {
-                MessageBox.Show(e.Message);
+                Dispatcher.BeginInvoke(() => MessageBox.Show(e.Message));
             }
         } 
 
 
         private void GetImageCallback(IAsyncResult asynchronousResult)
         {
-            HttpWebRequest request = (HttpWebRequest)asynchronousResult.AsyncState;
-            HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asynchronousResult);
-            Stream streamResponse = response.GetResponseStream();
-            StreamReader streamRead = new StreamReader(streamResponse);
-            string responseString = streamRead.ReadToEnd();
-            streamResponse.Close();
-            streamRead.Close();
-            response.Close();
-            SetImageAuth(responseString);
+            try
+            {
+                HttpWebRequest request = (HttpWebRequest)asynchronousResult.AsyncState;
+                HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asynchronousResult);
+                Stream streamResponse = response.GetResponseStream();
+                StreamReader streamRead = new StreamReader(streamResponse);
+                string responseString = streamRead.ReadToEnd();
+                streamResponse.Close();
+                streamRead.Close();
+                response.Close();
+                SetImageAuth(responseString);
+            }
+            catch (Exception e)
+            {
+                Dispatcher.BeginInvoke(() => MessageBox.Show(e.Message));
+            }
         }
 
 
@@ -230,7 +237,7 @@ namespace WlanDialer.Views
             }
             catch (Exception e)
             {
-
+                Dispatcher.BeginInvoke(() => MessageBox.Show(e.Message));
             }
         }
 
@@ -246,10 +253,10 @@ namespace WlanDialer.Views
                 postUrl=FixWisprData(regAction, content, 1);
                 if (postUrl != null)
                 {
-                    // Drops the first character and everything from the first ';'. For example,
-                    // "doReg.jsp;jsessionid=A1 becomes doReg.jsp. A capture with no ';' makes
-                    // Substring throw.
-                    postUrl = postUrl.Substring(1, postUrl.IndexOf(';')-1);
+                    // Drops the first character and everything from the first ';', if any. For
+                    // example, "doReg.jsp;jsessionid=A1 becomes doReg.jsp.
+                    int end = postUrl.IndexOf(';');
+                    postUrl = postUrl.Substring(1, (end < 0 ? postUrl.Length : end) - 1);
                 }
 
                 mnowtimeValue = FixWisprData(regValue, content, 1);
@@ -311,6 +318,7 @@ namespace WlanDialer.Views
                     }
                     catch (Exception e)
                     {
+                        Dispatcher.BeginInvoke(() => MessageBox.Show(e.Message));
                     }
                 }), null);
             }
@@ -344,20 +352,21 @@ namespace WlanDialer.Views
             string EndUrl = endUrl;
 
             string[] headUrlArray = headUrl.Split('/');
-            int currMatch = headUrlArray.Length;
+            // With no segment in common, endUrl is relative to the page's own folder.
+            int currMatch = headUrlArray.Length - 1;
             int k = 0;
             for (k = 0; k < headUrlArray.Length; k++)
             {
-                if (EndUrl.Contains(headUrlArray[k]))
+                if (headUrlArray[k].Length > 0 && EndUrl.Contains(headUrlArray[k]))
                 {
                     currMatch = k;
 
                 }
             }
-            // The -1 also drops the '/' in front of the matched segment, so it isn't doubled when
-            // endUrl begins with one.
+            // The -1 also drops the '/' in front of the matched segment; it is put back only when
+            // endUrl does not begin with one.
             string HeadUrl = headUrl.Substring(0, headUrl.IndexOf(headUrlArray[currMatch]) - 1);
-            return HeadUrl + EndUrl;
+            return HeadUrl + (EndUrl.StartsWith("/") ? "" : "/") + EndUrl;
         }
 
 

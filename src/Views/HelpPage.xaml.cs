@@ -22,8 +22,10 @@ namespace WlanDialer.Views
         private void PhoneApplicationPage_Loaded(object sender, RoutedEventArgs e)
         {
             // help.html must be stored as UTF-16, the encoding it is read with here.
-            StreamReader sr = new StreamReader(TitleContainer.OpenStream("Resources/Files/help.html"), Encoding.Unicode);
-            webBrowserHelp.NavigateToString(sr.ReadToEnd());
+            using (StreamReader sr = new StreamReader(TitleContainer.OpenStream("Resources/Files/help.html"), Encoding.Unicode))
+            {
+                webBrowserHelp.NavigateToString(sr.ReadToEnd());
+            }
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace WlanDialer.Views
 {
     public partial class PresentPage : PhoneApplicationPage
     {
-        string PRESENT_URL = "http://update.giftcard.example:8080/wlanapi/giftcard";
+        string PRESENT_URL = "https://update.giftcard.example:8080/wlanapi/giftcard";
 
         private const string STR_ACCOUNT_MSG = "请输入您的手机号码";
         string phonenum;
@@ -161,7 +161,7 @@ namespace WlanDialer.Views
                             headers.Add(new HttpHeader("CLIENTID", "@" + Update.getClientID()));
                             headers.Add(new HttpHeader("VERSION", "1.5"));
 
-                            string postData = "act=getCard&phone=" + phonenum + "&code=" + verificaCode;
+                            string postData = "act=getCard&phone=" + HttpUtility.UrlEncode(phonenum) + "&code=" + HttpUtility.UrlEncode(verificaCode);
                             httpUtil.WebRequestStream("POST", PRESENT_URL, null, "application/x-www-form-urlencoded", postData, headers, null);
                             nextBtnClick = true;
                         }
@@ -205,7 +205,7 @@ namespace WlanDialer.Views
                     headers.Add(new HttpHeader("CLIENTID", "@" + Update.getClientID()));
                     headers.Add(new HttpHeader("VERSION", "1.5"));
 
-                    string postData = "act=getCode&phone=" + phonenum;
+                    string postData = "act=getCode&phone=" + HttpUtility.UrlEncode(phonenum);
                     httpUtil.WebRequestStream("POST", url, null, "application/x-www-form-urlencoded", postData, headers, null);
                     this.btnGetVerificaCode.IsEnabled = false;
                     this.getPwdtimer.Start();
@@ -317,6 +317,12 @@ namespace WlanDialer.Views
                             }
                         }
                     }
+                    else
+                    {
+                        Dispatcher.BeginInvoke(() => {
+                            MessageBox.Show("获取验证码失败！");
+                        });
+                    }
                 }
                 else
                 {
@@ -325,7 +331,12 @@ namespace WlanDialer.Views
                     });
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                Dispatcher.BeginInvoke(() => {
+                    MessageBox.Show("获取验证码失败！");
+                });
+            }
         }
 
         void showHttpReturnPasswordResult(HttpResInfo info)
@@ -358,7 +369,7 @@ namespace WlanDialer.Views
                                         settings.Save();
                                     }
 
-                                    if (!returnPassword.Equals("null"))
+                                    if (returnPassword != null && !returnPassword.Equals("null"))
                                     {
                                         Dispatcher.BeginInvoke(() =>
                                         {
@@ -530,7 +541,12 @@ namespace WlanDialer.Views
                     });
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                Dispatcher.BeginInvoke(() => {
+                    MessageBox.Show("获取帐号密码失败！");
+                });
+            }
         }
 
 
@@ -583,8 +599,8 @@ namespace WlanDialer.Views
             {
                 case 0:
                     string naviurl = "/Views/AccountPage.xaml";
-                    naviurl = naviurl + "?returnAccount=" + returnAccount;
-                    naviurl = naviurl + "&returnPassword=" + returnPassword;
+                    naviurl = naviurl + "?returnAccount=" + HttpUtility.UrlEncode(returnAccount);
+                    naviurl = naviurl + "&returnPassword=" + HttpUtility.UrlEncode(returnPassword);
                     this.Dispatcher.BeginInvoke(() =>
                     {
                         NavigationService.Navigate(new Uri(naviurl, UriKind.Relative));

@@ -39,9 +39,8 @@ namespace WlanDialer.Views
                 }
 
                 EmailComposeTask emailcomposeTask = new EmailComposeTask();
-                emailcomposeTask.Body = "邮件内容测试。";
-                // The recommendation text goes in Subject, and Body holds only a short fixed text.
-                emailcomposeTask.Subject = "Hi,我正在使用天翼宽带WiFi（ChinaNet)客户端，手机畅游天翼宽带WiFi（ChinaNet)，很方便哦,赶紧试试吧!(Windows Phone 7版客户端请去微软Marketplace中下载）。";
+                emailcomposeTask.Body = "Hi,我正在使用天翼宽带WiFi（ChinaNet)客户端，手机畅游天翼宽带WiFi（ChinaNet)，很方便哦,赶紧试试吧!(Windows Phone 7版客户端请去微软Marketplace中下载）。";
+                emailcomposeTask.Subject = "天翼宽带WiFi（ChinaNet)客户端";
                 emailcomposeTask.Show();
             }
             else

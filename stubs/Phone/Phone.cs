@@ -23,7 +23,10 @@ namespace System.Windows.Navigation
 {
     public enum NavigationMode { New, Back }
 
-    public class NavigationEventArgs : EventArgs { }
+    public class NavigationEventArgs : EventArgs
+    {
+        public NavigationMode NavigationMode { get; internal set; }
+    }
 
     public sealed class JournalEntry
     {
@@ -44,7 +47,7 @@ namespace System.Windows.Navigation
             {
                 if (part.Length == 0) continue;
                 int eq = part.IndexOf('=');
-                QueryString[eq < 0 ? part : part.Substring(0, eq)] = eq < 0 ? "" : part.Substring(eq + 1);
+                QueryString[eq < 0 ? part : part.Substring(0, eq)] = eq < 0 ? "" : Uri.UnescapeDataString(part.Substring(eq + 1));
             }
         }
         public IDictionary<string, string> QueryString { get; private set; }
@@ -115,7 +118,7 @@ namespace System.Windows.Controls
             CurrentSource = uri;
             page.NavigationService = Service;
             page.NavigationContext = new NavigationContext(uri);
-            page.CallNavigatedTo(new NavigationEventArgs());
+            page.CallNavigatedTo(new NavigationEventArgs { NavigationMode = mode });
             RaiseLoadedTree(page);
         }
 

@@ -153,6 +153,9 @@ namespace System.Windows
         public static MessageBoxResult Show(string messageBoxText) => Show(messageBoxText, "", MessageBoxButton.OK);
         public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button)
         {
+            // As on the phone, a message box may be shown from the UI thread only.
+            var ui = PhoneRuntime.Dispatcher;
+            if (ui != null && !ui.CheckAccess()) throw new UnauthorizedAccessException("Invalid cross-thread access.");
             var screen = PhoneRuntime.Screen;
             return screen == null ? MessageBoxResult.OK : screen.ShowMessageBox(messageBoxText ?? "", caption ?? "", button);
         }

@@ -84,7 +84,7 @@ namespace WlanServers
         }
     }
 
-    /// <summary>/wlanapi/giftcard: act=check, getCode, getCard; the cards become gateway accounts.</summary>
+    /// <summary>/wlanapi/giftcard: act=check, getCode, getCard (these two over https only); the cards become gateway accounts.</summary>
     public class GiftCardService
     {
         public readonly HashSet<string> GiftedClients = new HashSet<string>();
@@ -107,6 +107,7 @@ namespace WlanServers
             string client = req.Header("CLIENTID") ?? "", phone = f.Get("phone");
             bool valid = Http.IsDigits(phone, 11) && phone[0] == '1';
             bool gifted = GiftedClients.Contains(client) || (phone != null && GiftedPhones.Contains(phone));
+            if (!req.Https && f.Get("act") != "check") return new HttpResponse(403, "text/plain; charset=utf-8", "https only");
             switch (f.Get("act"))
             {
                 case "check":
@@ -138,7 +139,7 @@ namespace WlanServers
                     {
                         gateway.AddTime(own.Name, 3 * 3600);
                         op.Sms(phone, "已为您的帐号" + phone + "充值3小时上网时长。", null);
-                        return HttpResponse.Json("{\"result\":0,\"account\":" + Http.Json(phone) + ",\"password\":\"null\"}");
+                        return HttpResponse.Json("{\"result\":0,\"account\":" + Http.Json(phone) + ",\"password\":null}");
                     }
                     string card;
                     do card = "BJ" + Http.Digits(10); while (gateway.Find(card + "@bj.wlan.example") != null);
@@ -261,10 +262,13 @@ namespace WlanServers
                 case "/wlan/regUser.jsp":
                 {
                     var resp = HttpResponse.Html("");
+                    // As a servlet container does, the session id goes into the form's action only
+                    // while the phone has not sent the session cookie back.
+                    bool known = Sessions.ContainsKey(req.Cookie("JSESSIONID") ?? "");
                     string id = Session(req, resp);
                     long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                     resp.Body = Encoding.UTF8.GetBytes("<html><head><title>免费体验</title></head><body>\r\n"
-                        + "<form name=\"regForm\" method=\"post\" action=\"/wlan/doReg.jsp;jsessionid=" + id + "\">\r\n"
+                        + "<form name=\"regForm\" method=\"post\" action=\"doReg.jsp" + (known ? "" : ";jsessionid=" + id) + "\">\r\n"
                         + "<input type=\"hidden\" name=\"flag\" value=\"1\">\r\n<input type=\"hidden\" name=\"nowtime\" value=\"" + now + "\">\r\n"
                         + "手机号码：<input type=\"text\" name=\"userAccount\">\r\n验证码：<input type=\"text\" name=\"validateCode\"><img src=\"/wlan/img_code.jpg\">\r\n"
                         + "<input type=\"submit\" value=\"申请\">\r\n</form></body></html>");
