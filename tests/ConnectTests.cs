@@ -71,6 +71,12 @@ namespace WlanDialer.Tests
                 t.Main();
                 t.Phone.Tap("btn_conn");
                 Assert.True(t.Phone.WaitFor(() => t.Phone.Page is Views.AccountPage));
+                // Back without an account leaves the connect button usable.
+                t.Phone.Back();
+                Assert.True(t.Phone.WaitFor(() => t.Phone.Page is Views.MainUIPage));
+                Assert.True(ConnEnabled(t));
+                t.Phone.Tap("btn_conn");
+                Assert.True(t.Phone.WaitFor(() => t.Phone.Page is Views.AccountPage));
                 t.Phone.Type("txtAccount", "18931000002");
                 t.Phone.Type("txtPwd", "730615");
                 t.Phone.Tap("btnOk");

@@ -170,6 +170,10 @@ namespace WlanDialer.Helpers
             }
             catch (Exception e)
             {
+                // No response was started, so the failure is reported here as callback reports it.
+                HttpResInfo info = new HttpResInfo();
+                info.status = HttpStatusCode.NotImplemented;
+                mDelegate(info);
             }
         }
     }

@@ -50,7 +50,9 @@ namespace LaunchersAndChoosers
         private void btnStart_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             StreamResourceInfo sri = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/btn_start_new_p.png", UriKind.Relative));
-            WriteableBitmap writebmp = PictureDecoder.DecodeJpeg(sri.Stream);
+            BitmapImage writebmp = new BitmapImage();
+            writebmp.SetSource(sri.Stream);
+            sri.Stream.Close();
             btnStart.Source  = writebmp;
 
 

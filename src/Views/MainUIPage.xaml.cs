@@ -537,7 +537,7 @@ namespace WlanDialer.Views
                 {
                     time = time / 1000;
                     mapp.mAlltime = time;
-                    rotateControl1.SetProgressTime(mapp.mAlltime, mapp.mAlltime / 20, (int)ChinaNetWifi.GetcurrentTimeMillis() / 1000);
+                    rotateControl1.SetProgressTime(mapp.mAlltime, mapp.mAlltime / 20, (int)(ChinaNetWifi.GetcurrentTimeMillis() / 1000));
                 }
                 else
                 {
@@ -570,7 +570,9 @@ namespace WlanDialer.Views
                         txtState.Text = "欢迎使用天翼宽带WiFi！";
                         btn_conn.IsEnabled = true;
                         Stream movieStream = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/chinanet.png", UriKind.Relative)).Stream;
-                        WriteableBitmap movieImage = PictureDecoder.DecodeJpeg(movieStream);
+                        BitmapImage movieImage = new BitmapImage();
+                        movieImage.SetSource(movieStream);
+                        movieStream.Close();
                         imagesig.Source = movieImage;
                     });
                     break;
@@ -642,7 +644,9 @@ namespace WlanDialer.Views
                         txtState.Text = "欢迎使用天翼宽带WiFi！";
                         btn_conn.IsEnabled = true;
                         Stream movieStream = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/chinanet.png", UriKind.Relative)).Stream;
-                        WriteableBitmap movieImage = PictureDecoder.DecodeJpeg(movieStream);
+                        BitmapImage movieImage = new BitmapImage();
+                        movieImage.SetSource(movieStream);
+                        movieStream.Close();
                         imagesig.Source = movieImage;
                     });
                     break;
@@ -652,7 +656,9 @@ namespace WlanDialer.Views
                         txtState.Text = "请先连接ChinaNet再进行登录";
                         btn_conn.IsEnabled = false;
                         Stream movieStream = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/chinanet_d.png", UriKind.Relative)).Stream;
-                        WriteableBitmap movieImage = PictureDecoder.DecodeJpeg(movieStream);
+                        BitmapImage movieImage = new BitmapImage();
+                        movieImage.SetSource(movieStream);
+                        movieStream.Close();
                         imagesig.Source = movieImage;
                     });
                     break;
@@ -665,7 +671,9 @@ namespace WlanDialer.Views
                             btn_conn.IsEnabled = true;
                         }
                         Stream movieStream = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/chinanet.png", UriKind.Relative)).Stream;
-                        WriteableBitmap movieImage = PictureDecoder.DecodeJpeg(movieStream);
+                        BitmapImage movieImage = new BitmapImage();
+                        movieImage.SetSource(movieStream);
+                        movieStream.Close();
                         imagesig.Source = movieImage;
                     });
                     break;
@@ -850,6 +858,10 @@ namespace WlanDialer.Views
                 }
                 txtState.Text = "登录成功";
                 btn_conn.Content = "断开";
+                if (timer != null)
+                {
+                    timer.Dispose();
+                }
                 timer = new Timer(this.timerCallback, txtConntime, 0, 1000);
                 ServiceTimer.Start();
             }
@@ -959,7 +971,7 @@ namespace WlanDialer.Views
         #endregion
         protected override void OnNavigatedFrom(NavigationEventArgs e)
         {
-            base.OnNavigatedTo(e);
+            base.OnNavigatedFrom(e);
             // Only a live session's time is saved to the page state.
             if (mapp.mAlltime > 0 || mapp.mAlltime == -3600)
             {
@@ -1015,7 +1027,7 @@ namespace WlanDialer.Views
             //连续连接成功后
             if (mapp.mAlltime > 0)
             {
-                rotateControl1.SetProgressTime(mapp.mAlltime, mapp.mAlltime / 20, (int)mapp.StartLoginTime / 1000);
+                rotateControl1.SetProgressTime(mapp.mAlltime, mapp.mAlltime / 20, (int)(mapp.StartLoginTime / 1000));
                 rotateControl1.DrawProgress(false);
             }
             //连续连接成功后计时超时后进入自动不限时登录
@@ -1026,7 +1038,7 @@ namespace WlanDialer.Views
             }
 
             // Finishes a connect started before the detour to the account page, once credentials
-            // are in the app object.
+            // are in the app object; without them the connect button is given back.
             if (isbtnConnClick && mapp.Username != null && mapp.Pwd != null)
             {
                 china = new ChinaNetWifi(this.updateState);
@@ -1036,6 +1048,11 @@ namespace WlanDialer.Views
                     mapp.Pwd = null;
                 }
                 isbtnConnClick = false;
+            }
+            else if (isbtnConnClick)
+            {
+                isbtnConnClick = false;
+                btn_conn.IsEnabled = true;
             }
             
         }

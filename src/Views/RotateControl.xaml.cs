@@ -58,7 +58,7 @@ namespace WlanDialer.Views
         public void DrawProgress(bool isShowMsg)
         {
             mCanvas.Children.Clear();
-            int amill = (int)GetcurrentTimeMillis() / 1000;
+            int amill = (int)(GetcurrentTimeMillis() / 1000);
             // For example, minterval 60 and 150 s elapsed give index 2: two gray segments, one
             // marker and seventeen coloured ones.
             int index = (int)((amill - starttime) / minterval); 
