@@ -227,21 +227,6 @@ namespace Microsoft.Phone.Shell
     }
 }
 
-namespace Microsoft.Phone
-{
-    public static class PictureDecoder
-    {
-        /// <summary>Keeps the bytes; nothing is decoded. Data that does not start with JPEG's SOI marker (a PNG, say)
-        /// is refused, as the phone's JPEG decoder refuses it.</summary>
-        public static WriteableBitmap DecodeJpeg(Stream source)
-        {
-            var b = new WriteableBitmap(0, 0);
-            b.SetSource(source);
-            if (b.Bytes.Length < 2 || b.Bytes[0] != 0xFF || b.Bytes[1] != 0xD8) throw new ArgumentException("The stream is not a JPEG image.");
-            return b;
-        }
-    }
-}
 
 namespace Microsoft.Phone.Tasks
 {
@@ -649,6 +634,8 @@ namespace Microsoft.Phone.Controls.Maps
 }
 
 // Namespace stand-ins: the pages import these namespaces but use nothing from them.
+namespace Microsoft.Phone { /// <summary>Namespace stand-in.</summary>
+    public static class PhoneNamespace { } }
 namespace System.Windows.Ink { /// <summary>Namespace stand-in.</summary>
     public static class InkNamespace { } }
 namespace System.Windows.Documents { /// <summary>Namespace stand-in.</summary>

@@ -368,9 +368,4 @@ namespace System.Windows.Media.Imaging
         public Uri UriSource { get; set; }
         internal override string Describe() => UriSource != null ? UriSource.OriginalString : base.Describe();
     }
-
-    public class WriteableBitmap : BitmapSource
-    {
-        public WriteableBitmap(int pixelWidth, int pixelHeight) { }
-    }
 }
