@@ -4,6 +4,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Device.Location;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Runtime.Serialization.Json;
@@ -151,7 +152,10 @@ namespace WlanDialer
         void MyPositionChanged(GeoPositionChangedEventArgs<GeoCoordinate> e)
         {
             // Location is a single fix. The watcher stops at the first position, and the location
-            // button starts it again for a new fix.
+            // button starts it again for a new fix. A change queued before location was closed or
+            // the page was left finds watcher null and is dropped.
+            if (watcher == null)
+                return;
             watcher.Stop();
             DefaultLocation = new GeoCoordinate(e.Position.Location.Latitude, e.Position.Location.Longitude);
             CenterLocation();
@@ -194,7 +198,8 @@ namespace WlanDialer
 
             bool isExist = false;
             // The "me" image is created once and is added to the layer only while no model with
-            // Sid "-1" exists. An element can have only one parent, so adding it twice would fail.
+            // Sid "-1" exists. An element can have only one parent, so adding it twice would fail;
+            // an image already there is moved to the new position instead.
             foreach (var item in _pushpins)
             {
                 if (item.Sid == MyModel_Sid)
@@ -204,6 +209,10 @@ namespace WlanDialer
             {
                 _pushpins.Add(model);
                 imageLayer.AddChild(mylocationImage, Center, origin);
+            }
+            else
+            {
+                MapLayer.SetPosition(mylocationImage, Center);
             }
             GetRefreshMapData();
         }
@@ -226,7 +235,7 @@ namespace WlanDialer
                 Map.TryViewportPointToLocation(new Point(480, 800), out southeast);
 
                 //组装请求的地图数据
-                string uriMap = string.Format("nw_longitude={0}&nw_latitude={1}&se_longitude={2}&se_latitude={3}", northwest.Longitude, northwest.Latitude, southeast.Longitude, southeast.Latitude);
+                string uriMap = string.Format(CultureInfo.InvariantCulture, "nw_longitude={0}&nw_latitude={1}&se_longitude={2}&se_latitude={3}", northwest.Longitude, northwest.Latitude, southeast.Longitude, southeast.Latitude);
                 DoHttpWebRequest(MAP_URL + uriMap);
             }
         }
@@ -277,7 +286,8 @@ namespace WlanDialer
                         string contents = reader.ReadToEnd();
                         // The response arrives off the UI thread, so the pins and the map layer
                         // are updated through the Dispatcher. The surrounding try covers only the
-                        // request and the read, not this later block.
+                        // request and the read; in this later block a match that does not read as
+                        // a point, such as a bracketed list, is skipped.
                         Dispatcher.BeginInvoke(() =>
                         {
                             //自定义数据
@@ -292,7 +302,14 @@ namespace WlanDialer
                                 {
                                     if (m.Value != null)
                                     {
-                                        seodates = ReadToObject(m.Value);
+                                        try
+                                        {
+                                            seodates = ReadToObject(m.Value);
+                                        }
+                                        catch (Exception)
+                                        {
+                                            continue;
+                                        }
                                         isExist = false;
                                         // Pins are skipped when their Sid is already known,
                                         // because every view change asks again for the visible
@@ -424,8 +441,8 @@ namespace WlanDialer
         {
             if (watcher != null)
             {
-                // The handler is detached before Stop and Dispose, so a queued position change is
-                // not delivered to this page afterwards.
+                // The handler is detached before Stop and Dispose, so no further position change is
+                // delivered to this page afterwards.
                 watcher.PositionChanged -= watcher_PositionChanged;
                 watcher.Stop();
                 watcher.Dispose();

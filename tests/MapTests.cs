@@ -43,6 +43,10 @@ namespace WlanDialer.Tests
             using (var t = new TestPhone())
             {
                 AddHotspot(t, "far", Lon + 0.05, Lat);
+                // A name with brackets comes first in the reply; the points after it still show.
+                lock (t.Servers.Map) t.Servers.Map.Hotspots.Insert(0, new Hotspot { Sid = "cafe", Name = "咖啡[国贸店]", Address = "", Longitude = Lon, Latitude = Lat });
+                // A phone whose culture writes a decimal comma still asks for the view with points.
+                t.Phone.Run(() => System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"));
                 OpenMap(t);
                 Assert.True(t.Saw("是否开启定位服务？"));
                 var map = TheMap(t);
@@ -166,6 +170,7 @@ namespace WlanDialer.Tests
                 Assert.False(t.Phone.WaitFor(() => TheMap(t).Center.Latitude != Lat, 300));
                 t.Phone.Press("定位");
                 Assert.True(t.Phone.WaitFor(() => TheMap(t).Center.Latitude == Lat + 0.002));
+                Assert.Equal(Lat + 0.002, t.Phone.Run(() => MapLayer.GetPosition(t.Phone.Find<Image>("-1")).Latitude));
             }
         }
 

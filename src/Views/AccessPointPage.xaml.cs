@@ -31,14 +31,22 @@ namespace WlanDialer.Views
 
         private void ShowHttpResult(HttpResInfo info)
         {
-            // A null or empty body leaves every field blank.
+            // A null or empty body, or one that does not read as a record, leaves every field blank.
             if (info.mContent != null && !info.mContent.Equals(""))
             {
                 // Controls may only be touched on the UI thread, so the result is applied through
                 // the dispatcher.
                 Dispatcher.BeginInvoke(() =>
                 {
-                    var mancententer = ReadToObject(info.mContent);
+                    AccessPoint mancententer;
+                    try
+                    {
+                        mancententer = ReadToObject(info.mContent);
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
                     txtName.Text = mancententer.Name;
                     txtAddress.Text = mancententer.Address;
                     txtCity.Text = mancententer.City;

@@ -520,7 +520,7 @@ namespace PhoneStandIn
                 case PasswordBox p: what = "(" + p.Password.Length + " characters)"; break;
                 case ToggleButton t: what = (t.IsChecked == true ? "[x] " : "[ ] ") + Quote(Convert.ToString(t.Content)); break;
                 case ContentControl c when !(c is ScrollViewer) && !(c.Content is UIElement): what = Quote(Convert.ToString(c.Content)); break;
-                case Image i: what = i.Source == null ? "" : "(" + i.Source.Describe() + ")"; break;
+                case Image i: what = (i.Source == null ? "" : "(" + i.Source.Describe() + ")") + (MapLayer.GetPosition(i) == null ? "" : " at " + MapLayer.GetPosition(i)); break;
                 case Selector s:
                     what = s.Items.Count + " items" + (s.SelectedIndex >= 0 ? ", selected " + s.SelectedIndex + " " + Quote(Convert.ToString(s.SelectedItem)) : "");
                     break;

@@ -582,10 +582,13 @@ namespace Microsoft.Phone.Controls.Maps
         public static PositionOrigin Center => new PositionOrigin(0.5, 0.5);
     }
 
-    /// <summary>Keeps its children.</summary>
+    /// <summary>Keeps its children with their locations.</summary>
     public class MapLayer : Panel
     {
-        public void AddChild(UIElement element, GeoCoordinate location, PositionOrigin origin) { Children.Add(element); }
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<DependencyObject, GeoCoordinate> positions = new System.Runtime.CompilerServices.ConditionalWeakTable<DependencyObject, GeoCoordinate>();
+        public void AddChild(UIElement element, GeoCoordinate location, PositionOrigin origin) { SetPosition(element, location); Children.Add(element); }
+        public static void SetPosition(DependencyObject element, GeoCoordinate position) { positions.AddOrUpdate(element, position); }
+        public static GeoCoordinate GetPosition(DependencyObject element) { GeoCoordinate p; return positions.TryGetValue(element, out p) ? p : null; }
     }
 
     /// <summary>Keeps its view; ViewChangeEnd is queued after each change. The viewport is the 480×800 screen.</summary>
