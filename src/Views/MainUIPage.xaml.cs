@@ -170,8 +170,8 @@ namespace WlanDialer.Views
                 }
             }
 
-            // For a user-started check the status line is set again from the login state: 6 when
-            // no session is live, the success text otherwise.
+            // For a user-started check the status line is set again from the login state:
+            // NETWORK_OPEN_OK when no session is live, the success text otherwise.
             if (isShow)
             {
                 if (MainUIPage.isConnectToChinaNet())
@@ -181,7 +181,7 @@ namespace WlanDialer.Views
                     // negatives mean not logged in.
                     if (china == null || (china != null && mapp.mAlltime <= 0 && mapp.mAlltime != -3600))
                     {
-                        setTitleState(6);
+                        setTitleState(ChinaNetWifi.NETWORK_OPEN_OK);
                     }
                     else
                     {
@@ -246,7 +246,7 @@ namespace WlanDialer.Views
 
             foreach (var netInterface in networkInterfaceList) {
                 if (netInterface.InterfaceState == ConnectState.Connected && netInterface.InterfaceName.Equals("ChinaNet")) {
-                    this.setTitleState(8);
+                    this.setTitleState(ChinaNetWifi.CONNECTED_CHINANET);
                     discconnectedTime = 0;
                     if (mapp.StartLoginTime == 0)
                     {
@@ -263,12 +263,12 @@ namespace WlanDialer.Views
                 if (discconnectedTime>=5)
                 {
                     StopChinaNet();
-                    setTitleState(7);
+                    setTitleState(ChinaNetWifi.NOT_CONNECTED_CHINANET);
                     discconnectedTime = 0;
                 }
             }
             else {
-                setTitleState(7);
+                setTitleState(ChinaNetWifi.NOT_CONNECTED_CHINANET);
             }
         }
 
@@ -417,7 +417,7 @@ namespace WlanDialer.Views
                 // true marks this as user-started, so "already up to date" is shown too.
                 Update ups = new Update(this.checkupdate, true);
                 ups.CheckUpdate();
-                setTitleState(5);
+                setTitleState(ChinaNetWifi.GET_VERSION);
             }
             else
             {
@@ -500,7 +500,7 @@ namespace WlanDialer.Views
         public void setTimeOverState()
         {
             btn_conn.Content = "连接";
-            setTitleState(200);
+            setTitleState(ChinaNetWifi.TIME_IS_OVER);
             if (timer != null)
             {
                 timer.Dispose();
