@@ -295,7 +295,7 @@ namespace WlanDialer
                             {
                                 //使用正则表达式解析json
                                 MatchCollection matchers = Regex.Matches(contents, @"(\{[^\[\]\{\}]*\})|(\[[^\[\]\{\}]*\])");
-                                PushpinModel seodates;
+                                PushpinModel pushpin;
                                 bool isExist;
 
                                 foreach (Match m in matchers)
@@ -304,7 +304,7 @@ namespace WlanDialer
                                     {
                                         try
                                         {
-                                            seodates = ReadToObject(m.Value);
+                                            pushpin = ReadToObject(m.Value);
                                         }
                                         catch (Exception)
                                         {
@@ -316,7 +316,7 @@ namespace WlanDialer
                                         // area and returns overlapping points.
                                         foreach (var item in _pushpins)
                                         {
-                                            if (item.Sid.Equals(seodates.Sid))
+                                            if (item.Sid.Equals(pushpin.Sid))
                                             {
                                                 isExist = true;
                                                 break;
@@ -327,8 +327,8 @@ namespace WlanDialer
                                         {
                                             string uri = "/Resources/Icons/Pushpins/map_pin.png";
                                             PositionOrigin origin = PositionOrigin.Center;
-                                            imageLayer.AddChild(GetPinImage(uri, seodates.Sid), new GeoCoordinate(seodates.Latitude, seodates.Longitude), origin);
-                                            _pushpins.Add(seodates);
+                                            imageLayer.AddChild(GetPinImage(uri, pushpin.Sid), new GeoCoordinate(pushpin.Latitude, pushpin.Longitude), origin);
+                                            _pushpins.Add(pushpin);
                                         }
                                     }
                                 }
@@ -402,7 +402,7 @@ namespace WlanDialer
                         txtAddress.Text = model.Address;
                     }
                     // Access points are shown at font size 15 and the user's own position at 17.
-                    txtName.FontSize = DefaultZoomLevel;
+                    txtName.FontSize = 15.0;
                     imageGoDetail.Visibility = System.Windows.Visibility.Visible;
                     imageGoDetail.Tag = model.Sid;
                 }
