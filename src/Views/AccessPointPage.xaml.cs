@@ -23,9 +23,9 @@ namespace WlanDialer.Views
         {
             // The query-string indexer throws KeyNotFoundException when "url" is absent, so
             // callers must always pass it.
-            url = NavigationContext.QueryString["url"].ToString();
-            HttpUtil.SetHttpResultDelegate session = ShowHttpResult;
-            var httpUtil = new HttpUtil(session);
+            url = NavigationContext.QueryString["url"];
+            HttpUtil.SetHttpResultDelegate handler = ShowHttpResult;
+            var httpUtil = new HttpUtil(handler);
             httpUtil.WebRequestMethod(url, null, null);
         }
 
@@ -38,30 +38,30 @@ namespace WlanDialer.Views
                 // the dispatcher.
                 Dispatcher.BeginInvoke(() =>
                 {
-                    AccessPoint mancententer;
+                    AccessPoint accessPoint;
                     try
                     {
-                        mancententer = ReadToObject(info.mContent);
+                        accessPoint = ReadToObject(info.mContent);
                     }
                     catch (Exception)
                     {
                         return;
                     }
-                    txtName.Text = mancententer.Name;
-                    txtAddress.Text = mancententer.Address;
-                    txtCity.Text = mancententer.City;
-                    txtCoverage.Text = mancententer.Coverage;
-                    txtDistrict.Text = mancententer.District;
-                    txtLandmark.Text = mancententer.Landmark;
-                    txtopen_fri.Text = handleTime(mancententer.Open_fri);
-                    txtopen_mon.Text = handleTime(mancententer.Open_mon);
-                    txtopen_sat.Text = handleTime(mancententer.Open_sat);
-                    txtopen_sun.Text = handleTime(mancententer.Open_sun);
-                    txtopen_thu.Text = handleTime(mancententer.Open_thu);
-                    txtopen_tue.Text = handleTime(mancententer.Open_tue);
-                    txtopen_wed.Text = handleTime(mancententer.Open_wed);
-                    txtProvince.Text = mancententer.Province;
-                    txtType.Text = mancententer.Type;
+                    txtName.Text = accessPoint.Name;
+                    txtAddress.Text = accessPoint.Address;
+                    txtCity.Text = accessPoint.City;
+                    txtCoverage.Text = accessPoint.Coverage;
+                    txtDistrict.Text = accessPoint.District;
+                    txtLandmark.Text = accessPoint.Landmark;
+                    txtopen_fri.Text = handleTime(accessPoint.Open_fri);
+                    txtopen_mon.Text = handleTime(accessPoint.Open_mon);
+                    txtopen_sat.Text = handleTime(accessPoint.Open_sat);
+                    txtopen_sun.Text = handleTime(accessPoint.Open_sun);
+                    txtopen_thu.Text = handleTime(accessPoint.Open_thu);
+                    txtopen_tue.Text = handleTime(accessPoint.Open_tue);
+                    txtopen_wed.Text = handleTime(accessPoint.Open_wed);
+                    txtProvince.Text = accessPoint.Province;
+                    txtType.Text = accessPoint.Type;
 
                     // DayOfWeek runs from Sunday = 0 to Saturday = 6, matching the cases below.
                     var week = Convert.ToInt32(DateTime.Today.DayOfWeek);

@@ -230,8 +230,8 @@ namespace WlanDialer.Views
             // not returned.
             url = ChinaNetWifi.BuildUrl(url, "ts", ChinaNetWifi.GetcurrentTimeMillis().ToString());
             LogUtil.WriteMessage("*****获取密码**" + url);
-            HttpUtil.SetHttpResultDelegate seeesion = SetHttpResult;
-            var httpUtil = new HttpUtil(seeesion);
+            HttpUtil.SetHttpResultDelegate handler = SetHttpResult;
+            var httpUtil = new HttpUtil(handler);
             httpUtil.WebRequestMethod(url, null, null);
         }
 
@@ -255,7 +255,7 @@ namespace WlanDialer.Views
             // -1 means a non-200 status, no body, or a redirect being followed. In each case
             // nothing is shown to the user.
             int ret = -1;
-            if ((int)info.status == 200)
+            if (info.status == System.Net.HttpStatusCode.OK)
             {
                 string ecode_match = "<code>\\s*(\\d+)\\s*</code>";
                 if (info.mContent != null)
@@ -366,11 +366,11 @@ namespace WlanDialer.Views
                 var match = ProvinceMapper.getInstance().GetMatch(account);
                 if (match != null)
                 {
-                    for (var flag1 = 0; flag1 < mProvince.Count; flag1++)
+                    for (var i = 0; i < mProvince.Count; i++)
                     {
-                        if (match.sid.Equals(mProvince[flag1].Sid))
+                        if (match.sid.Equals(mProvince[i].Sid))
                         {
-                            popList.listBox1.SelectedIndex = flag1;
+                            popList.listBox1.SelectedIndex = i;
                             txtAccountLocation.Content = popList.listBox1.SelectedValue.ToString();
                             txtAccountLocation.IsEnabled = false;
 
