@@ -58,10 +58,10 @@ namespace WlanDialer.Views
         public void DrawProgress(bool isShowMsg)
         {
             mCanvas.Children.Clear();
-            int amill = (int)(GetcurrentTimeMillis() / 1000);
+            int now = (int)(GetcurrentTimeMillis() / 1000);
             // For example, minterval 60 and 150 s elapsed give index 2: two gray segments, one
             // marker and seventeen coloured ones.
-            int index = (int)((amill - starttime) / minterval); 
+            int index = (now - starttime) / minterval;
             // Each segment turns 15 degrees further than the last, so the first sits at -5 and the
             // twentieth at -290.
             Rotation = 10;
@@ -91,7 +91,7 @@ namespace WlanDialer.Views
             Rotation = Rotation - 15;
             UpdateProgress(currentImage);
 
-            string uri = GetProgressTimeUri(alltime - (amill - starttime));
+            string uri = GetProgressTimeUri(alltime - (now - starttime));
             for (int i = 0; i < 20 - index - 1; i++)
             {
                 Image newimage = new Image();
@@ -141,18 +141,18 @@ namespace WlanDialer.Views
             string uri = "";
             // Seconds left map to colours: 3600 and up blue, 1800–3599 yellow, 1–1799 red, 0 gray.
             // A negative value gives an empty string.
-            int minute = time / 60 / 60;
-            int second = time / 60;
+            int hour = time / 60 / 60;
+            int minute = time / 60;
             //当time>1个小时时
-            if (minute >= 1)
+            if (hour >= 1)
             {
                 uri = "/Resources/Icons/Other/prg_blue.png";
             }
-            else if (second >= 30 && second < 60)
+            else if (minute >= 30 && minute < 60)
             {
                 uri = "/Resources/Icons/Other/prg_yellow.png";
             }
-            else if (second < 30 && time > 0)
+            else if (minute < 30 && time > 0)
             {
                 uri = "/Resources/Icons/Other/prg_red.png";
             }
