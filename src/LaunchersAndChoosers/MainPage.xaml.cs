@@ -50,10 +50,10 @@ namespace LaunchersAndChoosers
         private void btnStart_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             StreamResourceInfo sri = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/btn_start_new_p.png", UriKind.Relative));
-            BitmapImage writebmp = new BitmapImage();
-            writebmp.SetSource(sri.Stream);
+            BitmapImage bitmap = new BitmapImage();
+            bitmap.SetSource(sri.Stream);
             sri.Stream.Close();
-            btnStart.Source  = writebmp;
+            btnStart.Source  = bitmap;
 
 
         }
@@ -77,12 +77,11 @@ namespace LaunchersAndChoosers
                 // the next load.
                 if (result == MessageBoxResult.OK)
                 {
-                    string value = "YES";
                     // Add throws on an existing key, so presence is checked again right before
                     // adding.
                     if (!settings.Contains(POLICY_KEY))
                     {
-                        settings.Add(POLICY_KEY,value);
+                        settings.Add(POLICY_KEY,"YES");
                         // Saves at once so the flag survives the app being closed.
                         settings.Save();
                     }

@@ -282,8 +282,7 @@ namespace WlanDialer.Views
             }
             else
             {
-                string msg = "-";
-                (state as TextBlock).Dispatcher.BeginInvoke(() => { (state as TextBlock).Text = msg; });
+                (state as TextBlock).Dispatcher.BeginInvoke(() => { (state as TextBlock).Text = "-"; });
             }
         }
 
@@ -476,20 +475,17 @@ namespace WlanDialer.Views
         //判断是否已经连接到ChinaNet
         public static bool isConnectToChinaNet()
         {
-            bool is_ChinaNet = false;
-
             var networkInterfaceList = new NetworkInterfaceList();
 
             foreach (var netInterface in networkInterfaceList)
             {
                 if (netInterface.InterfaceState == ConnectState.Connected && netInterface.InterfaceName.Equals("ChinaNet"))
                 {
-                    is_ChinaNet = true;
-                    return is_ChinaNet;
+                    return true;
                 }
             }
 
-            return is_ChinaNet;
+            return false;
         }
 
         /// <summary>
@@ -569,11 +565,11 @@ namespace WlanDialer.Views
                     {
                         txtState.Text = "欢迎使用天翼宽带WiFi！";
                         btn_conn.IsEnabled = true;
-                        Stream movieStream = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/chinanet.png", UriKind.Relative)).Stream;
-                        BitmapImage movieImage = new BitmapImage();
-                        movieImage.SetSource(movieStream);
-                        movieStream.Close();
-                        imagesig.Source = movieImage;
+                        Stream iconStream = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/chinanet.png", UriKind.Relative)).Stream;
+                        BitmapImage icon = new BitmapImage();
+                        icon.SetSource(iconStream);
+                        iconStream.Close();
+                        imagesig.Source = icon;
                     });
                     break;
                 case ChinaNetWifi.LOGIN_SUCCESS:
@@ -643,11 +639,11 @@ namespace WlanDialer.Views
                     {
                         txtState.Text = "欢迎使用天翼宽带WiFi！";
                         btn_conn.IsEnabled = true;
-                        Stream movieStream = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/chinanet.png", UriKind.Relative)).Stream;
-                        BitmapImage movieImage = new BitmapImage();
-                        movieImage.SetSource(movieStream);
-                        movieStream.Close();
-                        imagesig.Source = movieImage;
+                        Stream iconStream = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/chinanet.png", UriKind.Relative)).Stream;
+                        BitmapImage icon = new BitmapImage();
+                        icon.SetSource(iconStream);
+                        iconStream.Close();
+                        imagesig.Source = icon;
                     });
                     break;
                 case ChinaNetWifi.NOT_CONNECTED_CHINANET:
@@ -655,11 +651,11 @@ namespace WlanDialer.Views
                     {
                         txtState.Text = "请先连接ChinaNet再进行登录";
                         btn_conn.IsEnabled = false;
-                        Stream movieStream = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/chinanet_d.png", UriKind.Relative)).Stream;
-                        BitmapImage movieImage = new BitmapImage();
-                        movieImage.SetSource(movieStream);
-                        movieStream.Close();
-                        imagesig.Source = movieImage;
+                        Stream iconStream = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/chinanet_d.png", UriKind.Relative)).Stream;
+                        BitmapImage icon = new BitmapImage();
+                        icon.SetSource(iconStream);
+                        iconStream.Close();
+                        imagesig.Source = icon;
                     });
                     break;
                 case ChinaNetWifi.CONNECTED_CHINANET:
@@ -670,11 +666,11 @@ namespace WlanDialer.Views
                             txtState.Text = "欢迎使用天翼宽带WiFi！";
                             btn_conn.IsEnabled = true;
                         }
-                        Stream movieStream = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/chinanet.png", UriKind.Relative)).Stream;
-                        BitmapImage movieImage = new BitmapImage();
-                        movieImage.SetSource(movieStream);
-                        movieStream.Close();
-                        imagesig.Source = movieImage;
+                        Stream iconStream = Application.GetResourceStream(new Uri("/WlanDialer;component/Resources/Icons/Other/chinanet.png", UriKind.Relative)).Stream;
+                        BitmapImage icon = new BitmapImage();
+                        icon.SetSource(iconStream);
+                        iconStream.Close();
+                        imagesig.Source = icon;
                     });
                     break;
                 case ChinaNetWifi.ERROR_NOT_CONNECTED_WIFI:
@@ -724,9 +720,9 @@ namespace WlanDialer.Views
                             // the account page.
                             if (enternumbers >= 2)
                             {
-                                MessageBoxResult resul = MessageBox.Show("请重新输入帐号或密码",
+                                MessageBoxResult result = MessageBox.Show("请重新输入帐号或密码",
                                                 "天翼宽带WiFi", MessageBoxButton.OK);
-                                if (MessageBoxResult.OK == resul)
+                                if (MessageBoxResult.OK == result)
                                 {
                                     enternumbers = 0;
                                     this.NavigationService.Navigate(new Uri("/Views/AccountPage.xaml", UriKind.Relative));
@@ -757,9 +753,9 @@ namespace WlanDialer.Views
                             btn_conn.IsEnabled = true;
                             if (enternumbers >= 2)
                             {
-                                MessageBoxResult resul = MessageBox.Show("请重新输入帐号或密码",
+                                MessageBoxResult result = MessageBox.Show("请重新输入帐号或密码",
                                                 "天翼宽带WiFi", MessageBoxButton.OK);
-                                if (MessageBoxResult.OK == resul)
+                                if (MessageBoxResult.OK == result)
                                 {
                                     enternumbers = 0;
                                     this.NavigationService.Navigate(new Uri("/Views/AccountPage.xaml", UriKind.Relative));
@@ -925,10 +921,9 @@ namespace WlanDialer.Views
                     }
                     else
                     {
-                        string buf = "YES";
                         if (!settings.Contains(EXPR_KEY))
                         {
-                            settings.Add(EXPR_KEY, buf);
+                            settings.Add(EXPR_KEY, "YES");
                             settings.Save();
                         }
                     }
@@ -956,10 +951,9 @@ namespace WlanDialer.Views
             }
             else if (returnValue.HasValue && returnValue == 1)
             {
-                string buf = "YES";
                 if (!settings.Contains(EXPR_KEY))
                 {
-                    settings.Add(EXPR_KEY, buf);
+                    settings.Add(EXPR_KEY, "YES");
                     settings.Save();
                 }
                 Dispatcher.BeginInvoke(() =>

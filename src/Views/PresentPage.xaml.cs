@@ -172,10 +172,9 @@ namespace WlanDialer.Views
 
         private void cancelBtn_Click(object sender, EventArgs e)
         {
-            String expr = "YES";
             if (!settings.Contains(EXPR_KEY))
             {
-                settings.Add(EXPR_KEY, expr);
+                settings.Add(EXPR_KEY, "YES");
                 settings.Save();
             }
             NavigationService.Navigate(new Uri("/Views/MainUIPage.xaml", UriKind.Relative));
