@@ -18,7 +18,7 @@ namespace WlanDialer.Helpers
         public delegate void SetHttpResultDelegate(HttpResInfo info);
 
         private SetHttpResultDelegate mDelegate;
-        private string mPostDate;
+        private string mPostData;
 
         public HttpUtil(SetHttpResultDelegate dl)
         {
@@ -98,7 +98,7 @@ namespace WlanDialer.Helpers
             mDelegate(info);
         }
 
-        public void WebRequestStream(string method, string url, string ua, string contentType, string postDate, List<HttpHeader> header,NetworkCredential credential)
+        public void WebRequestStream(string method, string url, string ua, string contentType, string postData, List<HttpHeader> header,NetworkCredential credential)
         {
             try
             {
@@ -108,7 +108,7 @@ namespace WlanDialer.Helpers
                 // The body waits in a field until the request stream is ready, so starting a
                 // second request on the same instance before then would replace the first one's
                 // body.
-                mPostDate = postDate;
+                mPostData = postData;
                 if (ua != null)
                 {
                     request.UserAgent = ua;
@@ -155,18 +155,16 @@ namespace WlanDialer.Helpers
             {
                 RequestState rqState = (RequestState)asynchronousResult.AsyncState;
                 HttpWebRequest request = rqState.request;
-                if (mPostDate != null)
+                if (mPostData != null)
                 {
                     Stream wrStream = request.EndGetRequestStream(asynchronousResult);
                     // UTF-8 bytes, matching the charset declared in the POST content type.
-                    byte[] post = Encoding.UTF8.GetBytes(mPostDate);
+                    byte[] post = Encoding.UTF8.GetBytes(mPostData);
                     wrStream.Write(post, 0, post.Length);
                     wrStream.Close();
                 }
 
-                RequestState rqState1 = new RequestState();
-                rqState1.request = request;
-                request.BeginGetResponse(new AsyncCallback(callback), rqState1);
+                request.BeginGetResponse(new AsyncCallback(callback), rqState);
             }
             catch (Exception e)
             {

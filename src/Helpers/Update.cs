@@ -122,9 +122,7 @@ namespace WlanDialer.Helpers
         */
         public static string getOSVersion()
         {
-            var os = System.Environment.OSVersion;
-            var vers = os.Version;
-            return vers.ToString();
+            return System.Environment.OSVersion.Version.ToString();
         }
 
         /// <summary>
