@@ -67,7 +67,7 @@ namespace WlanDialer.Views
             strDetail = txtDetail.Text;
 
             HttpUtil.SetHttpResultDelegate mResultDelegate = new HttpUtil.SetHttpResultDelegate(ShowHttpUpdateResult);
-            HttpUtil mHttpUtil2 = new HttpUtil(mResultDelegate);
+            HttpUtil mHttpUtil = new HttpUtil(mResultDelegate);
 
             String strUrl = "http://update.feedback.example:8080/Update/comment";
             List<HttpHeader> mHeaderList = new List<HttpHeader>();
@@ -79,7 +79,7 @@ namespace WlanDialer.Views
             mHeaderList.Add(new HttpHeader("MANUFACTURER", "unknow"));
             mHeaderList.Add(new HttpHeader("MODEL", "google_sdk"));
 
-            mHttpUtil2.WebRequestStream("POST", strUrl, "UUE", "text/html; charset=utf-8", strDetail, mHeaderList, null);  
+            mHttpUtil.WebRequestStream("POST", strUrl, "UUE", "text/html; charset=utf-8", strDetail, mHeaderList, null);  
         }
 
         /// <summary>

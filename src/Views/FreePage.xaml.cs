@@ -349,15 +349,13 @@ namespace WlanDialer.Views
 
         private string SetUrl(string headUrl, string endUrl)
         {
-            string EndUrl = endUrl;
-
             string[] headUrlArray = headUrl.Split('/');
             // With no segment in common, endUrl is relative to the page's own folder.
             int currMatch = headUrlArray.Length - 1;
             int k = 0;
             for (k = 0; k < headUrlArray.Length; k++)
             {
-                if (headUrlArray[k].Length > 0 && EndUrl.Contains(headUrlArray[k]))
+                if (headUrlArray[k].Length > 0 && endUrl.Contains(headUrlArray[k]))
                 {
                     currMatch = k;
 
@@ -366,7 +364,7 @@ namespace WlanDialer.Views
             // The -1 also drops the '/' in front of the matched segment; it is put back only when
             // endUrl does not begin with one.
             string HeadUrl = headUrl.Substring(0, headUrl.IndexOf(headUrlArray[currMatch]) - 1);
-            return HeadUrl + (EndUrl.StartsWith("/") ? "" : "/") + EndUrl;
+            return HeadUrl + (endUrl.StartsWith("/") ? "" : "/") + endUrl;
         }
 
 
