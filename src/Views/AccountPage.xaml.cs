@@ -427,8 +427,8 @@ namespace WlanDialer.Views
         private bool fromPresent;
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
-            var types = NavigationContext.QueryString;
-            if (types.ContainsKey("returnAccount") && types.ContainsKey("returnPassword"))
+            var query = NavigationContext.QueryString;
+            if (query.ContainsKey("returnAccount") && query.ContainsKey("returnPassword"))
             {
                 fromPresent = true;
             }

@@ -222,15 +222,14 @@ namespace WlanDialer.Views
                     {
                         MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(info.mContent));
                         DataContractJsonSerializer djs = new DataContractJsonSerializer(typeof(RestResult));
-                        RestResult singleCheckJsonData = djs.ReadObject(stream) as RestResult;
+                        RestResult result = djs.ReadObject(stream) as RestResult;
                         stream.Close();
 
                         String expr = "YES";
 
-                        if (singleCheckJsonData != null)
+                        if (result != null)
                         {
-                            int isRet = singleCheckJsonData.result;
-                            switch (isRet)
+                            switch (result.result)
                             {
                                 case 0:
                                     enterwrongnum = 0;
@@ -349,19 +348,18 @@ namespace WlanDialer.Views
                     {
                         MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(info.mContent));
                         DataContractJsonSerializer djs = new DataContractJsonSerializer(typeof(ReturnPasswordResult));
-                        ReturnPasswordResult singleCheckJsonData = djs.ReadObject(stream) as ReturnPasswordResult;
+                        ReturnPasswordResult result = djs.ReadObject(stream) as ReturnPasswordResult;
                         stream.Close();
-                        if (singleCheckJsonData != null)
+                        if (result != null)
                         {
-                            int isRet = singleCheckJsonData.result;
                             string expr = "YES";
-                            switch (isRet)
+                            switch (result.result)
                             {
                                 case 0:
                                     enterwrongcode = 0;
                                     enterwrongnum2 = 0;
-                                    returnAccount = singleCheckJsonData.account;
-                                    returnPassword = singleCheckJsonData.password;
+                                    returnAccount = result.account;
+                                    returnPassword = result.password;
                                     if (!settings.Contains(EXPR_KEY))
                                     {
                                         settings.Add(EXPR_KEY, expr);
