@@ -894,10 +894,10 @@ namespace WlanDialer.Views
                 if (info != null && info.status == HttpStatusCode.OK && info.mContent.IndexOf("result") >= 0)
                 {
 
-                    MemoryStream stream1 = new MemoryStream(Encoding.UTF8.GetBytes(info.mContent));
+                    MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(info.mContent));
                     DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(RestResult));
-                    RestResult result = (RestResult)ser.ReadObject(stream1);
-                    stream1.Close();
+                    RestResult result = (RestResult)ser.ReadObject(stream);
+                    stream.Close();
                     if (result.result == 0)
                     {
                         Dispatcher.BeginInvoke(() =>
