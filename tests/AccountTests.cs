@@ -156,8 +156,8 @@ namespace WlanDialer.Tests
                 Assert.True(t.Phone.WaitFor(() => Enabled(t, "btnGetpwd")));
                 t.Phone.Tap("btnGetpwd");
                 Assert.False(Enabled(t, "btnGetpwd"));
-                Assert.True(t.WaitSaw("密码已发送！"));
                 Assert.True(t.WaitText("btnGetpwd", "稍等15秒", 3000));
+                Assert.True(t.WaitSaw("密码已发送！"));
                 lock (t.Servers.Operator) Assert.Contains(t.Servers.Operator.Outbox, s => s.StartsWith("SMS to 18911000001") && s.Contains("518204"));
             }
         }
